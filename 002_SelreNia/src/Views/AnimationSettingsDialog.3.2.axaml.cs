@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+namespace SelreNia.Views;
+
+public partial class AnimationSettingsDialog : Window
+{
+}

@@ -1,0 +1,11 @@
+namespace ValsaRo.Licensing;
+
+public enum ActivationResult
+{
+    Success,
+    AlreadyActivatedElsewhere,
+    InvalidSerial,
+    WrongProduct,
+    ServerUnreachable,
+    UpdateRequired,
+}

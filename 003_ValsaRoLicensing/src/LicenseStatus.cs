@@ -1,0 +1,9 @@
+namespace ValsaRo.Licensing;
+
+public enum LicenseStatus
+{
+    Active,
+    GracePeriod,
+    Expired,
+    NotActivated,
+}
