@@ -13,4 +13,8 @@ namespace SelreNia.Models
 
         private List<GroupModel> _groups = new();
     }
+
+    public class GroupModel
+    {
+    }
 }

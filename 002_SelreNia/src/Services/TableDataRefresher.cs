@@ -23,10 +23,10 @@ namespace SelreNia.Services
             if (table.Rows <= 0 || table.Columns <= 0) return false;
 
             var probe = await DataSourceReader.ProbeAsync(table.Source);
-            if (!probe.ok) return false;
+            if (!probe.Available) return false;
             // The cheap probe decides first. A null stamp never matches, so such sources are
             // always read in full.
-            if (onlyIfChanged && probe.stamp != null && probe.stamp == table.LastStamp) return false;   // 変化なし
+            if (onlyIfChanged && probe.Stamp != null && probe.Stamp == table.LastStamp) return false;   // 変化なし
 
             (int maxRow, int maxCol, Dictionary<(int r, int c), string> cells, string stamp) data;
             try

@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SelreNia.Converters;
 using SelreNia.Models;
 
 namespace SelreNia.Views;
@@ -135,4 +135,23 @@ public class UndoModule
     public double ChartDataAnimDuration { get; set; } = 500;
     public ModuleAnimation AnimationIn { get; set; } = new();
     public ModuleAnimation AnimationOut { get; set; } = new();
+}
+
+/// <summary>Undo snapshot of one group: its flags, animations and modules.</summary>
+public class UndoGroup
+{
+    public string Name { get; set; } = "";
+    public bool IsVisible { get; set; }
+    public bool IsExpanded { get; set; }
+    public bool IsLocked { get; set; }
+    public ModuleAnimation? AnimationIn { get; set; }
+    public ModuleAnimation? AnimationOut { get; set; }
+    public List<UndoModule> Modules { get; set; } = new();
+}
+
+/// <summary>Undo snapshot of the whole template: its groups and the group name counter.</summary>
+public class UndoState
+{
+    public List<UndoGroup> Groups { get; set; } = new();
+    public int GroupCounter { get; set; }
 }

@@ -49,6 +49,7 @@ internal sealed class LicensePayload
     [JsonPropertyName("serial")]        public string Serial { get; set; } = "";
     [JsonPropertyName("product_slug")]  public string ProductSlug { get; set; } = "";
     [JsonPropertyName("hardware_id")]   public string HardwareId { get; set; } = "";
+    [JsonPropertyName("activated_at")]  public string? ActivatedAt { get; set; }
     /// <summary>
     /// CheckAsync measures offline time from this value. If it is missing or unparsable, the
     /// licence is reported as NotActivated.
