@@ -7,6 +7,8 @@
  * content and inside the working area. Width, expander state and the auto-save checkbox are saved
  * through AppSettings.
  */
+using System;
+using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
@@ -179,22 +180,6 @@ public partial class MainWindow : Window
             _bmFillCanvas.Children.Add(newImg);
             if (oldImg != null) _bmFillCanvas.Children.Remove(oldImg);
         }
-    }
-
-    /// <summary>Match the output window: fade the slide out on stop.</summary>
-    private Task BmSlideKeyFadeOutAsync(int durationMs)
-    {
-        // Returns a completed task when there is nothing to fade, so callers can always await.
-        if (_bmFillCanvas == null || _bmSlideImage == null) return Task.CompletedTask;
-        var img = _bmSlideImage;
-        return BmFadeAnim(1, 0, durationMs).RunAsync(img).ContinueWith(_ =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            {
-                if (_bmFillCanvas != null) _bmFillCanvas.Children.Remove(img);
-                // Clear the field only if no newer slide replaced this one during the fade.
-                // Otherwise a slide shown mid-fade would lose its reference.
-                if (_bmSlideImage == img) _bmSlideImage = null;
-            }, Avalonia.Threading.DispatcherPriority.Background));
     }
 
     /// <summary>Drop any slide image from the BM/NDI canvas (clock fill beneath).</summary>

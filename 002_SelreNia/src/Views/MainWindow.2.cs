@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -11,7 +12,6 @@ using System.Net.NetworkInformation;
 using SelreNia.Models;
 using SelreNia.Services;
 using SelreNia.Services.BlackMagic;
-using SelreNia.Services.MultiViewer;
 using SelreNia.Controls;
 using Avalonia.LogicalTree;
 using Avalonia.Interactivity;

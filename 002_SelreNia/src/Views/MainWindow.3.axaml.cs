@@ -24,7 +24,6 @@ using System.Timers;
 using SelreNia.Controls;
 using SelreNia.Models;
 using SelreNia.Services;
-using static SelreNia.Services.GfxModuleExtractor;
 using SelreNia.Views;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data;
@@ -360,28 +359,6 @@ namespace SelreNia.Views
             return w;
         }
 
-        /// <summary>
-        /// Open a specific .json template in a new TemplateEditorWindow,
-        /// bypassing the singleton check (each slot gets its own editor).
-        /// </summary>
-        public async void OpenTemplateInEditor(string path)
-        {
-            if (!File.Exists(path)) return;
-
-            var w = CreateAndWireTemplateEditor();
-
-            try
-            {
-                // The method is async void, so any exception from loading must be caught here. The
-                // window is shown only after a successful load. On failure it is never shown.
-                await LoadTemplateAsync(w, path);
-                
-                w.Show();
-                w.Activate();
-            }
-            catch (Exception ex) { ShowError("Error: " + ex.Message); }
-        }
-        
 
       
         private void OnClockToggle(object? sender, RoutedEventArgs e)

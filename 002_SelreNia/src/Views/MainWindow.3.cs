@@ -15,7 +15,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ValsaRo.Core;
 using ValsaRo.Licensing;
 using ValsaRo.Manual;
 using SelreNia.Models;

@@ -18,7 +18,6 @@ using SelreNia.Models;
 using SelreNia.Services;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using ValsaRo.Core;
 using ValsaRo.Licensing;
 
 namespace SelreNia.Views;
@@ -104,33 +103,6 @@ public partial class MainWindow : Window
   // ── Window lifecycle ──────────────────────────────────────────────────────
 
   private static readonly DateTime ExpiryDate = new(2090, 7, 30);
-
-  private async void ShowError(string message)
-  {
-    var msg = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap };
-    var dlg = WindowFactory.CreateWindow(new Window
-    {
-      Title                 = "Error",
-      Width                 = 420, Height = 200,
-      WindowStartupLocation = WindowStartupLocation.CenterOwner,
-      CanResize             = false,
-      Content = new StackPanel
-      {
-        Margin   = new Thickness(20),
-        Spacing  = 12,
-        VerticalAlignment   = VerticalAlignment.Center,
-        HorizontalAlignment = HorizontalAlignment.Stretch,
-        Children = {
-          msg,
-          new Button { Content = "OK", HorizontalAlignment = HorizontalAlignment.Center, Width = 80 }
-        }
-      }
-    });
-    // Children[1] is the OK button, so reordering the StackPanel children breaks this cast.
-    var okBtn = (Button)((StackPanel)dlg.Content).Children[1];
-    okBtn.Click += (_, _) => dlg.Close();
-    await dlg.ShowDialog(this);
-  }
 
   private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
   {

@@ -140,7 +140,7 @@ public partial class MainWindow : Window
 
     // ── Data source ───────────────────────────────────────────────────────────
 
-    private async Task TryLoadDataSourceAsync(DataSourceConfig config)
+    private async Task LoadSavedDataSourceAsync(DataSourceConfig config)
     {
         try
         {
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
 
     // ── Template editor ───────────────────────────────────────────────────────
 
-    private async void OpenTemplateInEditor(string path)
+    public async void OpenTemplateInEditor(string path)
     {
         if (string.IsNullOrEmpty(path) || !File.Exists(path))
         {

@@ -17,8 +17,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using System.Text.Json;
 using SelreNia.Models;
-using ValsaRo.Core.Licensing;
-using ValsaRo.Core.Data;
 using SelreNia.Services;
 using ValsaRo.Licensing;
 

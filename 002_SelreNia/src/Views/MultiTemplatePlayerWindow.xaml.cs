@@ -7,11 +7,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using SelreNia.Backend;
 using SelreNia.Controls;
 using SelreNia.Models;
 using SelreNia.Services;
-using SelreNia.ViewModels;
 
 namespace SelreNia.Views;
 

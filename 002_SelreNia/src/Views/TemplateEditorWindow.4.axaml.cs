@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -147,46 +148,6 @@ public partial class TemplateEditorWindow : Window
             OpenChartSettings(hit);
             e.Handled = true;
         }
-    }
-
-    private async Task LoadImageForModule(ModuleItem module)
-    {
-        var result = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Select Image",
-            AllowMultiple = false,
-            FileTypeFilter = new[]
-            {
-                new FilePickerFileType("Images")
-                {
-                    Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp", "*.gif" }
-                }
-            }
-        });
-
-        if (result.Count == 0) return;
-        try
-        {
-            var filePath = result[0].Path.LocalPath;
-            // The cropped bytes are what is stored and shown, not the original file.
-            var croppedBytes = ImageCropDialog.CropImage(filePath);
-
-            using var ms = new MemoryStream(croppedBytes);
-            // The bitmap is decoded before the module is touched, so a decode failure leaves the
-            // module unchanged and records no undo snapshot.
-            var bitmap = new Bitmap(ms);
-
-            if (module.CanvasElement is Image imgElement)
-                imgElement.Source = bitmap;
-
-            // Custom holds the cropped image as base64. _imageBytes maps the shown bitmap back to
-            // the same bytes.
-            module.Custom = Convert.ToBase64String(croppedBytes);
-            _imageBytes[bitmap] = croppedBytes;
-
-            SaveState("Image Changed");
-        }
-        catch { /* User cancelled or image failed */ }
     }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)

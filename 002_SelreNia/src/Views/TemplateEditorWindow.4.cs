@@ -9,9 +9,7 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using SelreNia.Helpers;
 using Avalonia.Layout;
-using SelreNia.App.Models;
 
 namespace SelreNia.Views;
 

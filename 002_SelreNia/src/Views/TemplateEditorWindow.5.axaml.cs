@@ -13,7 +13,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Controls.Shapes;
 using Avalonia;
-using ValsaRo.Core.Fonts;
 using SelreNia.Services;
 using ValsaRo.Licensing;
 

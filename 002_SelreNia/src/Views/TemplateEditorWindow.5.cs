@@ -14,7 +14,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using SelreNia.Models;
 using SelreNia.Services;
-using SelreNia.ViewModels;
 
 namespace SelreNia.Views;
 

@@ -15,17 +15,6 @@ using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Net.Sockets;
 using Avalonia.Threading;
-using CoreImage = ValsaRo.Core.Image;
-using CoreText = ValsaRo.Core.Text;
-using CoreTicker = ValsaRo.Core.Ticker;
-using CoreClock = ValsaRo.Core.Clock;
-using CoreRectangle = ValsaRo.Core.Rectangle;
-using CoreEllipse = ValsaRo.Core.Ellipse;
-using CoreTriangle = ValsaRo.Core.Triangle;
-using CoreSceneElement = ValsaRo.Core.SceneElement;
-using CoreSceneElementTypes = ValsaRo.Core.SceneElementTypes;
-using CoreCommandDetails = ValsaRo.Core.CommandDetails;
-using CoreJsonConvert = ValsaRo.Core.JsonConvert;
 using SelreNia.Services;
 
 namespace SelreNia.Views

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Media;
-using SelreNia.Api;
-using SelreNia.Api.Data;
 
 namespace SelreNia.Views;
 

@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SelreNia.Services;
-using SelreNia.ViewModels;
 
 namespace SelreNia.Views;
 

@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -11,7 +12,6 @@ using SelreNia.Models;
 using SelreNia.Services;
 using System.Linq;
 using System.Text.Json;
-using SelreNia.Serialization;
 using SelreNia.Controls;
 using Avalonia.Input;
 

@@ -9,11 +9,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
-using SelreNia.Converters;
 using SelreNia.Models;
 using SelreNia.Services;
-using SelreNia.Services.HttpApi;
-using ValsaRo.Core.Services.Licensing;
 using SelreNia.Views;
 
 namespace SelreNia.Views;

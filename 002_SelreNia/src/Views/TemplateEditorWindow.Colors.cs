@@ -17,8 +17,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
-using SelreNia.Api;
-using SelreNia.Api.Data;
 
 namespace SelreNia.Views;
 

@@ -17,9 +17,6 @@ using Avalonia.Rendering;
 using Avalonia.Threading;
 using SelreNia.Models;
 using SelreNia.Services;
-using SelreNia.Util;
-using SelreNia.ViewModels;
-using static SelreNia.Controls.PreviewSerializer;
 
 namespace SelreNia.Views
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using SelreNia.Models;
-using SelreNia.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
