@@ -39,7 +39,8 @@ internal static class SignatureVerifier
             rsa.ImportFromPem(publicKeyPem);
             return rsa.VerifyData(canonicalBytes, signatureBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
-        catch (CryptographicException)
+        // A PEM with no readable key (such as the placeholder) throws ArgumentException: not verified either.
+        catch (Exception e) when (e is CryptographicException or ArgumentException)
         {
             return false;
         }
