@@ -358,6 +358,9 @@ public class ExcelReaderService : IDisposable
                 // are concatenated.
                 if (itemReader.NodeType == XmlNodeType.Element && itemReader.LocalName == "t")
                     sb.Append(itemReader.ReadElementContentAsString());
+                // A phonetic guide (rPh, e.g. furigana) is a reading hint, not cell text; it is passed
+                // over whole, also when reading a t has just left the reader on it.
+                while (itemReader.NodeType == XmlNodeType.Element && itemReader.LocalName == "rPh") itemReader.Skip();
             }
             result.Add(sb.ToString());
         }
