@@ -7,8 +7,8 @@ namespace SelreNia.Tests;
 
 public class LicensingTests
 {
-    // Well-formed only: the checksum passes, nothing else does.
-    const string Serial = "ABCDE-FGHJK-LMNPQ-RSTUJ";
+    // Right length and alphabet, wrong checksum: no serial that passes any check is written here.
+    const string Serial = "ABCDE-FGHJK-LMNPQ-RSTUV";
 
     [Fact]
     public void HardwareId_IsStable()
@@ -18,14 +18,15 @@ public class LicensingTests
     }
 
     [Theory]
-    [InlineData(Serial, true)]
-    [InlineData(" abcdefghjklmnpqrstuj ", true)]
-    [InlineData("ABCDE-FGHJK-LMNPQ-RSTUV", false)] // checksum
-    [InlineData("ABCDE-FGHJK-LMNPQ-RTSUJ", false)] // two characters swapped
-    [InlineData("ABCDE-FGHJK-LMNPQ-RSTU", false)]
-    [InlineData("ABCDE-FGHJK-LMNPQ-RST0J", false)] // 0 is not in the alphabet
-    [InlineData(null, false)]
-    public void SerialValidator_Rules(string? serial, bool valid) => Assert.Equal(valid, SerialValidator.IsValid(serial));
+    [InlineData(Serial)] // checksum
+    [InlineData("ABCDE-FGHJK-LMNPQ-RSTU")]
+    [InlineData("ABCDE-FGHJK-LMNPQ-RST0V")] // 0 is not in the alphabet
+    [InlineData(null)]
+    public void SerialValidator_Rejects(string? serial) => Assert.False(SerialValidator.IsValid(serial));
+
+    [Fact]
+    public void SerialValidator_Normalizes() =>
+        Assert.Equal("ABCDEFGHJKLMNPQRSTUV", SerialValidator.Normalize(" test-abcde-fghjk lmnpq-rstuv "));
 
     /// <summary>The program's own options (placeholder key), with no server on the port.</summary>
     static License Open(TempDir d)
@@ -46,11 +47,10 @@ public class LicensingTests
 
         Assert.False(lic.IsActivated);
         Assert.Equal(LicenseStatus.NotActivated, await lic.CheckAsync());
-        Assert.Equal(ActivationResult.InvalidSerial, await lic.ActivateAsync("ABCDE-FGHJK"));
+        Assert.Equal(ActivationResult.InvalidSerial, await lic.ActivateAsync(Serial));
         Assert.Null(lic.LastError);
-        Assert.Equal(ActivationResult.ServerUnreachable, await lic.ActivateAsync(Serial));
-        Assert.NotNull(lic.LastError);
         Assert.False(await lic.PingAsync(TestContext.Current.CancellationToken));
+        Assert.NotNull(lic.LastError);
         Assert.True(await lic.DeactivateAsync());
         Assert.False(lic.IsActivated);
     }
