@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     int SlideshowKeyFadeInDurationMs;
     int SlideshowKeyFadeOutDurationMs;
     readonly TemplateInstance _main;
-    readonly WebPanelServer _webServer;
+    readonly WebPanelServer _webServer = new();
     readonly SlideShowService _slideShow;
     List<SlideShowItem> _slideItems;
     bool _slideLoop;
