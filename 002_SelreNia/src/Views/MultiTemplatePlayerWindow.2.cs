@@ -115,7 +115,7 @@ namespace SelreNia.Views
             // An off-air row passes null instead of its elements.
             var selfVisible = row.Instance.IsVisible ? row.Instance.Elements : null;
             _owner.MultiRefreshLayer(combined, selfVisible, row.Instance.LayerId, w, h,
-                settle: !full, invalidateModuleCache: cache);
+                keepMediaRunning: !full, rebuildImageCache: cache);
 
             if (row == _previewRow)
                 RefreshPlayerPreview(!full);

@@ -62,7 +62,7 @@ public partial class MultiTemplatePlayerWindow : Avalonia.Controls.Window
     {
         var combined = _mixer.GetCombinedElements();
         var (w, h) = GetOutputSize();
-        _owner.MultiPushOutput(combined, w, h, animate, playProgramAnimations: true, restartClocksOnPlay: true);
+        _owner.MultiPushOutput(combined, w, h, animate, playAnimations: true);
     }
 
     // Re-render only this row's own output layer on the main window (row toggled on/off).
@@ -72,7 +72,7 @@ public partial class MultiTemplatePlayerWindow : Avalonia.Controls.Window
         var (w, h) = GetOutputSize();
         // A hidden row passes null in place of its elements for its own layer.
         var src = row.Instance.IsVisible ? row.Instance.Elements : null;
-        _owner.MultiRefreshLayer(combined, src, row.Instance.LayerId, w, h, animate: true, restartClocks: false);
+        _owner.MultiRefreshLayer(combined, src, row.Instance.LayerId, w, h, keepMediaRunning: true);
         // The player preview shows this row as well, so it is repainted to match.
         if (ReferenceEquals(row, _previewRow))
             RefreshPlayerPreview();
@@ -112,21 +112,21 @@ public partial class MultiTemplatePlayerWindow : Avalonia.Controls.Window
         RefreshPlayerPreview(animateIn: false);
         UpdatePreviewRowHighlight();
         if (animate)
-            SelreNia.Services.CompositionRenderer.PlayAnimations(PlayerPreviewCanvas, row.Instance.Elements, intro: true);
+            SelreNia.Services.CompositionRenderer.PlayAnimations(PlayerPreviewCanvas, row.Instance.Elements, isIn: true);
     }
 
     private void PlayPreviewOut(RowUi row)
     {
         _previewAnimatedOut = true;
         var elements = row.Instance.Elements;
-        double outMs = AnimationDurationMs(elements, intro: false);
+        double outMs = AnimationDurationMs(elements, fadingIn: false);
         // With no outro duration there is nothing to wait for, so the preview is cleared at once.
         if (outMs <= 0)
         {
             PlayerPreviewCanvas.Children.Clear();
             return;
         }
-        SelreNia.Services.CompositionRenderer.PlayAnimations(PlayerPreviewCanvas, elements, intro: false);
+        SelreNia.Services.CompositionRenderer.PlayAnimations(PlayerPreviewCanvas, elements, isIn: false);
         // Clear the canvas once the outro has finished, unless the preview moved on meanwhile.
         var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(outMs + 50) };
         // The timer fires 50 ms after the outro length; for example, an 800 ms outro clears at 850
@@ -354,7 +354,7 @@ public partial class MultiTemplatePlayerWindow : Avalonia.Controls.Window
         });
         // An empty selection means the picker was dismissed.
         if (picked.Count == 0) return;
-        await LoadListFileAsync(picked[0].Path.LocalPath);
+        await LoadListAsync(picked[0].Path.LocalPath);
     }
 
     private void ApplyList(SelreNia.Models.TemplateListFile file)

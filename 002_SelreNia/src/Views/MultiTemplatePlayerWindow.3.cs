@@ -65,7 +65,7 @@ public partial class MultiTemplatePlayerWindow : Window
     private async void OnRowExcelLoad(RowUi row)
     {
         var config = await DataSourceWindow.ShowAsync(this, row.Instance.DataSource,
-            cfg => TryLoadRowDataSourceAsync(row, cfg), false, true);
+            cfg => LoadRowAsync(row, cfg), false, true);
         // Null means the data-source dialog was closed without a choice.
         if (config == null)
             return;
@@ -109,7 +109,7 @@ public partial class MultiTemplatePlayerWindow : Window
         string listFolder = TemplateListLocator.FolderOf(listPath);
         string? message = null;
         bool relocated = false;
-        // Loops until no entry is missing or the user picks Skip; returns true if any entry was
+        // Loops until no entry is missing or the user picks Continue; returns true if any entry was
         // relocated in any pass, so callers know to save.
         while (true)
         {
@@ -119,7 +119,7 @@ public partial class MultiTemplatePlayerWindow : Window
 
             var names = missing.Select(e => Path.GetFileName(e.TemplatePath) ?? e.TemplatePath).ToList();
             var choice = await MissingTemplatesWindow.ShowAsync(this, names, file.Entries.Count, listFolder, message);
-            if (choice == MissingTemplatesChoice.Skip)
+            if (choice == MissingTemplatesChoice.Continue)
                 return relocated;
 
             string? searchFolder = listFolder;

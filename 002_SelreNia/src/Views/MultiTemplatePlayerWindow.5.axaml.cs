@@ -37,4 +37,14 @@ public partial class MultiTemplatePlayerWindow : Window
         };
         await win.ShowDialog(this);
     }
+
+    /// <summary>
+    /// The same modal box as ShowInfo, with the message first. An error raised while the session
+    /// is restored, before the window is shown, waits for the window to open.
+    /// </summary>
+    private void ShowError(string message, string title)
+    {
+        if (IsVisible) ShowInfo(title, message);
+        else Opened += (_, _) => ShowInfo(title, message);
+    }
 }

@@ -130,26 +130,15 @@ public partial class MultiTemplatePlayerWindow : Window
     }
 
     /// <summary>
-    /// Ask the user (Rebind / Remove / Keep pending per missing entry) and, when
-    /// they choose Rebind, move the restored row to its new location.
+    /// Ask the user (search next to the list / choose a folder / continue without them)
+    /// and, when templates are found, restore their rows from the new location.
     /// </summary>
     private async Task ResolveMissingOnStartupAsync(TemplateListFile file)
     {
-        var (kept, rebinds) = await PromptMissingEntriesAsync(file);
-        if (!await ApplyRebindsAsync(rebinds))
-        {
-            string withGraphics = string.Join("\n", rebinds
-                .Where(r => !string.IsNullOrEmpty(r.NewGraphicsPath))
-                .Select(r => "• " + Path.GetFileName(r.NewPath)));
-            await ShowError2Async(
-                "Graphics file missing.\n\nThe selected template references a graphics file that could not be found at its saved location:\n\n"
-                + withGraphics
-                + "\n\nCopy the graphics file to the same relative location as in the original template, then load again.",
-                "Graphics missing");
-        }
+        await ResolveAutoSessionMissingAsync(file);
 
-        // Rows the user Removed still have a file path; that file was just deleted
-        // or rebound, so drop those rows too and tell MainWindow only on real change.
+        // A row whose file went away meanwhile is dropped too; MainWindow is told
+        // only on real change.
         var removedRows = _rows.Where(r => string.IsNullOrEmpty(r.Instance.FilePath) || !File.Exists(r.Instance.FilePath)).ToList();
         bool removedFiles = removedRows.Count > 0;
         foreach (var r in removedRows) RemoveRow(r);
@@ -179,7 +168,7 @@ public partial class MultiTemplatePlayerWindow : Window
             string listPath = item.Path.LocalPath;
             // Posted to run later because ApplyList rebuilds the card list while the drop event is
             // still being handled.
-            Dispatcher.UIThread.Post(() => _ = LoadListFileAsync(listPath));
+            Dispatcher.UIThread.Post(() => _ = LoadListAsync(listPath));
             return;
         }
 
