@@ -435,6 +435,7 @@ namespace SelreNia.Views
             _animWindow.IsMultiSelect = () => (!_animIsGroupMode && _selectedModules.Count > 1) || (_animIsGroupMode && _selectedGroups.Count > 1);
             _animWindow.OnApply = ApplyAnimationToCurrentSelection;
             _animWindow.OnApplyDelayDifference = ApplyDelayDifferenceToCurrentSelection;
+            _animWindow.GetPreview = GetAnimPreview;
             // Clearing the field lets the next request create a fresh dialog.
             _animWindow.Closed += (_, _) => { _animWindow = null; _animCurrentTarget = null; };
             _animWindow.LoadValues(baseIn, baseOut, isGroupMode);
@@ -462,6 +463,79 @@ namespace SelreNia.Views
                 }
             }
             SaveState("ApplyAnimationToCurrentSelection");
+        }
+
+        // 선택된 타겟마다 입장/퇴장 딜레이를 목록 순서대로 차이만큼 늘린다 (OnApply 다음에 불린다).
+        private void ApplyDelayDifferenceToCurrentSelection(double diffIn, double diffOut, bool inTopDown, bool outTopDown)
+        {
+            var targets = AnimTargetsInListOrder();
+            for (int i = 0; i < targets.Count; i++)
+            {
+                // Each target gets its own copies, made from the shared pair OnApply just set.
+                if (targets[i] is ModuleItem m)
+                {
+                    m.AnimationIn = StaggeredCopy(m.AnimationIn, diffIn, i, targets.Count, inTopDown);
+                    m.AnimationOut = StaggeredCopy(m.AnimationOut, diffOut, i, targets.Count, outTopDown);
+                }
+                else if (targets[i] is GroupItem g)
+                {
+                    g.AnimationIn = StaggeredCopy(g.AnimationIn, diffIn, i, targets.Count, inTopDown);
+                    g.AnimationOut = StaggeredCopy(g.AnimationOut, diffOut, i, targets.Count, outTopDown);
+                }
+            }
+            SaveState("ApplyDelayDifferenceToCurrentSelection");
+        }
+
+        /// <summary>
+        /// Top-down delays the i-th target by i differences; bottom-up counts from the last. With
+        /// three targets and 100 ms, top-down adds 0, 100, 200 and bottom-up 200, 100, 0.
+        /// </summary>
+        private static ModuleAnimation StaggeredCopy(ModuleAnimation a, double diff, int index, int count, bool topDown)
+        {
+            var copy = CloneModuleAnimation(a);
+            copy.Delay += diff * (topDown ? index : count - 1 - index);
+            return copy;
+        }
+
+        /// <summary>The selected groups or modules in list order, the top of the list first.</summary>
+        private List<object> AnimTargetsInListOrder() => _animIsGroupMode
+            ? _groups.Where(_selectedGroups.Contains).Cast<object>().ToList()
+            : _groups.SelectMany(g => g.Modules).Where(_selectedModules.Contains).Cast<object>().ToList();
+
+        /// <summary>
+        /// The dialog's preview: the selected targets with the dialog's animations and stagger as
+        /// they stand, not yet applied, read back through the template parser. X and Y are the
+        /// template size.
+        /// </summary>
+        private (List<VisualElement> Elements, int X, int Y) GetAnimPreview()
+        {
+            var dlg = _animWindow!;
+            dlg.SyncWorkFromInputs();
+            var targets = AnimTargetsInListOrder();
+            var groups = new System.Text.Json.Nodes.JsonArray();
+            for (int i = 0; i < targets.Count; i++)
+            {
+                var animIn = SerializeAnimationWithClipFix(StaggeredCopy(dlg.WorkIn, dlg.DelayDiffIn, i, targets.Count, dlg.DirInDec));
+                var animOut = SerializeAnimationWithClipFix(StaggeredCopy(dlg.WorkOut, dlg.DelayDiffOut, i, targets.Count, dlg.DirOutDec));
+                var elements = new System.Text.Json.Nodes.JsonArray();
+                var group = new System.Text.Json.Nodes.JsonObject { ["elements"] = elements };
+                if (targets[i] is GroupItem g)
+                {
+                    foreach (var gm in g.Modules) elements.Add(CreateModuleJsonObject(gm));
+                    group["AnimationIn"] = animIn;
+                    group["AnimationOut"] = animOut;
+                }
+                else if (targets[i] is ModuleItem m)
+                {
+                    var el = CreateModuleJsonObject(m);
+                    el["AnimationIn"] = animIn;
+                    el["AnimationOut"] = animOut;
+                    elements.Add(el);
+                }
+                groups.Add(group);
+            }
+            var json = new System.Text.Json.Nodes.JsonObject { ["groups"] = groups }.ToJsonString();
+            return (Services.CompositionParser.ParseVisualElements(json, _currentFilePath), (int)CanvasWidth, (int)CanvasHeight);
         }
 
         private string GetAnimTargetName()
@@ -673,15 +747,13 @@ namespace SelreNia.Views
                 bool changed = module.Text != newText;
                 if (changed)
                 {
-                    // Runs before the new text is stored, so the recorded state is taken from the
-                    // pre-edit module.
-                    SaveState("Edit Text", module);
                     module.Text = newText ?? "";
                     // Re-render TextBlock
                     if (module.CanvasElement is TextBlock tb) tb.Text = newText;
                     else if (module.CanvasElement is Border border && border.Child is TextBlock tb2) tb2.Text = newText;
-                    NotifyStateChanged();
-                    MarkDirty();
+                    // The undo stack holds the state after each edit, so the snapshot is taken
+                    // once the new text is stored.
+                    SaveState("Edit Text");
                 }
 
                 _isEditingText = false;

@@ -408,7 +408,7 @@ public partial class TemplateEditorWindow : Window
 
             // Keep the table layout in sync with the new position.
             if (mod.Type == ModuleType.Table)
-                UpdateTableLayout(mod, saveState: false);
+                UpdateTableLayout(mod, false);
         }
 
         UpdateSelectionBorders();

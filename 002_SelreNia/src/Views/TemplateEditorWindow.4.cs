@@ -55,10 +55,10 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
         var btnBg = new SolidColorBrush(Avalonia.Media.Color.Parse("#FF313244"));
         var btnHov = new SolidColorBrush(Avalonia.Media.Color.Parse("#FF585B70"));
 
-        var saveBtn = this.CreateDialogButton("Save", btnHov, 80);
-        var saveAsBtn = this.CreateDialogButton("Save As", btnBg, 90);
-        var discardBtn = this.CreateDialogButton("Discard", btnBg, 90);
-        var cancelBtn = this.CreateDialogButton("Cancel", btnBg, 80);
+        var saveBtn = CreateStyledButton("Save", btnHov, 80);
+        var saveAsBtn = CreateStyledButton("Save As", btnBg, 90);
+        var discardBtn = CreateStyledButton("Discard", btnBg, 90);
+        var cancelBtn = CreateStyledButton("Cancel", btnBg, 80);
 
         // Each button sets the result before closing. The Closing handler's later
         // TrySetResult("cancel") is then ignored, so the button's choice stands.
@@ -86,7 +86,7 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
     public async Task<bool> RequestLoadTemplate(string path)
     {
         // With no unsaved changes the template loads without asking.
-        if (IsTemplateModified)
+        if (_lastSavedFingerprint != StateFingerprint())
         {
             var choice = await ShowUnsavedChangesDialog();
             switch (choice)
@@ -94,11 +94,11 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
                 case "save":
                     // With no current path, Save falls back to Save As. The handler is called
                     // directly with a null sender and null args.
-                    if (_templatePath == null) OnSaveTemplateAs(null!, null!);
-                    else { try { SaveTemplate(_templatePath); _wasSaved = true; } catch (Exception ex) { MainWindow.LogError("Template save failed", ex); } }
+                    if (_currentFilePath == null) OnSaveAs(null, null);
+                    else { try { SaveTemplatePackage(_currentFilePath); _lastSavedFingerprint = StateFingerprint(); } catch (Exception ex) { Services.CrashGuard.Log("Template save failed", ex); } }
                     break;
                 case "saveas":
-                    OnSaveTemplateAs(null!, null!);
+                    OnSaveAs(null, null);
                     break;
                 case "discard":
                     break;
@@ -109,7 +109,7 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
             }
         }
 
-        LoadTemplate(path);
+        LoadTemplateFromPath(path);
         return true;
     }
 

@@ -293,7 +293,7 @@ namespace SelreNia.Views
                     EditorCanvas.Children.Add(module.CanvasElement);
                 }
                 if (module.Type == ModuleType.Table)
-                    UpdateTableLayout(module, preserveSelection: true);
+                    UpdateTableLayout(module, relayoutText: true);
             }
             else if (module.CanvasElement != null)
             {

@@ -478,100 +478,27 @@ public partial class TemplateEditorWindow : Window
                     ClipToBounds = true
                 };
                 clockContainer.Children.Add(clockTextBlock);
-                UpdateClockTextValue();
 
-                var clockTimer = new Avalonia.Threading.DispatcherTimer
+                // The preview keeps the running counters the formatter writes between ticks. Like
+                // the ticker, the clock ticks only while attached to the visual tree.
+                var clockPreview = new ClockPreview
                 {
-                    Interval = TimeSpan.FromSeconds(1)
+                    Module = module,
+                    Bounds = bounds,
+                    FontSize = clockFontSize,
+                    TextBlock = clockTextBlock,
+                    FontFamily = clockFontFamily,
+                    FontStyle = clockFontStyle,
+                    FontWeight = clockFontWeight,
+                    BaselineUtc = new[] { DateTime.UtcNow },
+                    SecondsCounted = new[] { 0 },
+                    PausedRemaining = new[] { -1 },
+                    PausedStopwatch = new[] { -1 },
+                    Timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }
                 };
-
-                // These values live in one-element arrays that the tick handler writes through. A
-                // stop writes 0 to the paused remaining, or the target to the paused stopwatch,
-                // over the initial -1.
-                var clockBaselineUtc = new[] { DateTime.UtcNow };
-                var clockSecondsCounted = new[] { 0 };
-                var clockPausedRemaining = new[] { -1 };
-                var clockPausedStopwatch = new[] { -1 };
-
-                clockTimer.Tick += (_, _) =>
-                {
-                    if (clockBaselineUtc == null) return;
-
-                    var m = module.ClockMode;
-                    if (m == ClockModuleMode.Countdown)
-                    {
-                        // A duration of zero or less falls back to 60 seconds. Elapsed time is
-                        // truncated to whole seconds, so 60.9 s elapsed on a 60 s countdown gives
-                        // 0 remaining and ends it.
-                        var start = module.ClockCountdownDuration > 0 ? module.ClockCountdownDuration : 60;
-                        var elapsed = (int)(DateTime.UtcNow - clockBaselineUtc[0]).TotalSeconds;
-                        var remaining = start - elapsed;
-                        if (remaining <= 0)
-                        {
-                            if (module.ClockCountdownEnded == "Stop")
-                            {
-                                clockPausedRemaining![0] = 0;
-                                clockTimer?.Stop();
-                                UpdateClockTextValue();
-                                return;
-                            }
-
-                            // Any end action other than "Stop" restarts the countdown by moving
-                            // the baseline to now.
-                            clockBaselineUtc[0] = DateTime.UtcNow;
-                        }
-                    }
-                    else if (m == ClockModuleMode.Countup)
-                    {
-                        var start = module.ClockCountupStart;
-                        var elapsed = (int)(DateTime.UtcNow - clockBaselineUtc[0]).TotalSeconds;
-                        // Because start cancels out, this is true once elapsed reaches the
-                        // duration. With start 30 and duration 10 it ends after 10 s, at 40. A
-                        // duration of zero or less never ends.
-                        var target = (module.ClockCountupDuration > 0 && (start + elapsed) >= start + module.ClockCountupDuration);
-                        if (target)
-                        {
-                            if (module.ClockCountupEnded == "Stop")
-                            {
-                                clockPausedRemaining![0] = 0;
-                                clockTimer?.Stop();
-                                UpdateClockTextValue();
-                                return;
-                            }
-
-                            clockBaselineUtc[0] = DateTime.UtcNow;
-                        }
-                    }
-                    else if (m == ClockModuleMode.Stopwatch)
-                    {
-                        // A target of zero or less falls back to 10 seconds. The total adds the
-                        // seconds already counted to the time since the baseline. On "Stop" the
-                        // display is frozen at exactly the target; otherwise both parts reset to
-                        // zero.
-                        var target = module.ClockStopwatchTarget > 0 ? module.ClockStopwatchTarget : 10;
-                        var elapsed = (int)(DateTime.UtcNow - clockBaselineUtc[0]).TotalSeconds;
-                        var total = clockSecondsCounted![0] + elapsed;
-                        if (total >= target)
-                        {
-                            if (module.ClockStopwatchEnded == "Stop")
-                            {
-                                clockPausedStopwatch![0] = target;
-                                clockTimer?.Stop();
-                                UpdateClockTextValue();
-                                return;
-                            }
-
-                            clockSecondsCounted[0] = 0;
-                            clockBaselineUtc[0] = DateTime.UtcNow;
-                        }
-                    }
-
-                    UpdateClockTextValue();
-                };
-
-                // Like the ticker, the clock ticks only while attached to the visual tree.
-                clockContainer.AttachedToVisualTree += (_, _) => clockTimer.Start();
-                clockContainer.DetachedFromVisualTree += (_, _) => clockTimer.Stop();
+                clockPreview.Timer.Tick += clockPreview.OnTick;
+                clockContainer.AttachedToVisualTree += clockPreview.OnAttached;
+                clockContainer.DetachedFromVisualTree += clockPreview.OnDetached;
 
                 element = clockContainer;
                 break;

@@ -479,7 +479,7 @@ namespace SelreNia.Views;
         _tickerSettingsWindow = new TickerSettingsWindow();
         _tickerSettingsWindow.Initialize(
             m.Text ?? "", m.TextSource, m.FilePath ?? "", m.ScrollSpeed, m.GapSize,
-            onPreview: (text, textSource, filePath, speed, gap) =>
+            onApply: (text, textSource, filePath, speed, gap) =>
             {
                 ApplyTickerSettings(text, textSource, filePath, speed, gap);
             },

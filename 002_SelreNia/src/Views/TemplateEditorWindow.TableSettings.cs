@@ -404,7 +404,7 @@ public partial class TemplateEditorWindow
 
         // Chrome is rebuilt before the cells are re-laid out against the same new spacing.
         RebuildTableChrome(a);
-        UpdateTableLayout(a, updateVisual: true);
+        UpdateTableLayout(a, relayoutText: true);
         ReapplyTableAutoAnimation(a);
         RefreshCanvasZOrder();
         RefreshGroupList();
@@ -511,7 +511,7 @@ public partial class TemplateEditorWindow
         // A changed row count has to re-lay out the whole table.
         if (resize)
         {
-            UpdateTableLayout(a, updateVisual: true);
+            UpdateTableLayout(a, relayoutText: true);
             ReapplyTableAutoAnimation(a);
         }
 

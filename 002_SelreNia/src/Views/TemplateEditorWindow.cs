@@ -112,7 +112,7 @@ namespace SelreNia.Views
         private void ShowChartContextMenu(ModuleItem chart)
         {
             if (!chart.IsSelected)
-                SelectModule(chart);
+                SelectModule(chart, false);
             // Reload is enabled only when the chart's source configuration is valid.
             var reload = new MenuItem { Header = "Reload Data", IsEnabled = ChartSourceConfig(chart).IsValid };
             reload.Click += async (s, e) => await ReloadChartData(chart);
@@ -469,7 +469,7 @@ namespace SelreNia.Views
                     }
                     // Table layout is recomputed after the move back.
                     if (module.Type == ModuleType.Table)
-                        UpdateTableLayout(module);
+                        UpdateTableLayout(module, false);
                 }
                 module.IsSelected = false;
                 if (module.SelectionBorder != null)
