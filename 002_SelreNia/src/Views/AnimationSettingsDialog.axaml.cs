@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -196,35 +197,23 @@ public partial class AnimationSettingsDialog : Window
 			return;
 		}
 		var (elements, posX, posY) = data.Value;
-		// Example: the longest in animation is 500 ms and the longest out animation is 300 ms, so
-		// totalMs = 800. The loop then ticks t = 0, 40 … 840, which is 22 steps.
-		int totalMs = PreviewAnimDurationMs(elements, true) + PreviewAnimDurationMs(elements, false);
-		const int step = 40;
-		var sw = new System.Diagnostics.Stopwatch();
-
-		for (int t = 0; t <= totalMs + step; t += step)
+		// The elements are placed once; PlayAnimations then runs the in or out animations on the
+		// renderer's own timer. Example: in 500 ms and out 300 ms, both played, give 500 ms in, a
+		// 500 ms hold and 300 ms out.
+		int inMs = PreviewAnimDurationMs(elements, true);
+		int outMs = PreviewAnimDurationMs(elements, false);
+		CompositionRenderer.Render(PreviewCanvas, elements, true);
+		if (playIn)
 		{
+			CompositionRenderer.PlayAnimations(PreviewCanvas, elements, true);
+			await Task.Delay(inMs + (playOut ? 500 : 0)); // Pause zwischen den Animationen
 			if (run != _previewRun) return; // abgebrochen / neu gestartet
-
-			bool enter;
-			if (playIn && playOut)
-			{
-				if (t < totalMs) enter = true;
-				else if (t - totalMs < totalMs) continue; // Pause zwischen den Animationen
-				else enter = false;
-			}
-			else if (playOut) enter = false;
-			else enter = true;
-
-			// Zeitbasierter Takt: die Renderdauer wird vom Schritt abgezogen
-			sw.Restart();
-			CompositionRenderer.Render(PreviewCanvas, elements, playIn && playOut, enter);
-			// Awaiting an empty Background-priority call lets the frame render before the
-			// remaining wait is measured. If rendering took 15 ms, only 25 ms more is awaited.
-			await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-				() => { }, Avalonia.Threading.DispatcherPriority.Background);
-			var rest = step - (int)sw.Elapsed.TotalMilliseconds;
-			if (rest > 0) await Task.Delay(rest);
+		}
+		if (playOut)
+		{
+			CompositionRenderer.PlayAnimations(PreviewCanvas, elements, false);
+			await Task.Delay(outMs);
+			if (run != _previewRun) return;
 		}
 		await Task.Delay(200);
 		// The token is checked again after the 200 ms pause, so a playback started in the meantime

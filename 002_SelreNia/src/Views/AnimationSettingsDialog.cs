@@ -7,6 +7,7 @@
  * colour of the order buttons and is read back by DirInDec and DirOutDec. SaveAndApply syncs the
  * inputs, raises OnApply and, only for a positive delay difference, OnApplyDelayDifference.
  */
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -122,7 +123,24 @@ public partial class AnimationSettingsDialog : Window
             ScrollNud(NudDurationOut, delta, 100, 10000);
         else if (NudDelayOut.IsFocused || NudDelayOut.IsPointerOver)
             ScrollNud(NudDelayOut, delta, 0, 10000);
+        else return;
+        // Handled, so a focused input does not add its own wheel step on top.
+        e.Handled = true;
     }
+
+    /// <summary>
+    /// Steps the input by delta and keeps it within min..max; an empty input counts as min.
+    /// </summary>
+    private static void ScrollNud(NumericUpDown nud, int delta, int min, int max)
+    {
+        nud.Value = Math.Clamp((nud.Value ?? min) + delta, min, max);
+    }
+
+    /// <summary>
+    /// A type button is allowed when IsTypeAllowed passes it for the target; a target with a
+    /// transform allows only None, Fade and Wipe.
+    /// </summary>
+    private bool IsAllowed(string type) => IsTypeAllowed(type, AnimTargetHasTransform?.Invoke() ?? false);
 
     /// <summary>
     /// Only repaints the two buttons; no other state records the choice.

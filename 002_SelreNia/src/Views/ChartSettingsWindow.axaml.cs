@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -114,8 +115,8 @@ public partial class ChartSettingsWindow : Window
             this,
             _source,
             TryLoadSourceAsync,
-            allowFolders: true,
-            isChart: true);
+            compact: true,
+            allowFolder: true);
 
         // A successful pick has already replaced _source inside TryLoadSourceAsync, so the
         // returned config is only checked for cancel.
@@ -174,7 +175,7 @@ public partial class ChartSettingsWindow : Window
     {
         try
         {
-            var (rawRows, rawCols, rawCells, _) = await DataSourceReader.ReadAsync(_source, hideSource: false);
+            var (rawRows, rawCols, rawCells, _) = await DataSourceReader.ReadAsync(_source, shared: false);
             var (names, series) = ChartDataReader.Build(rawRows, rawCols, rawCells, _source.FirstRowIsHeader);
             // An empty result keeps the previous series and names and is reported as an error.
             if (series.Count == 0)
