@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using ValsaRo.Licensing;
 
@@ -25,7 +26,8 @@ public static class NorneTra
                 {
                     LicenseManager.Configure(new LicenseOptions
                     {
-                        ApiBaseUrl = "https://licensing.vendor.example/api/v1",
+                        // SELRENIA_LICENSE_URL points the client elsewhere for runs (the stand-in in stubs/LicenseServer).
+                        ApiBaseUrl = Environment.GetEnvironmentVariable("SELRENIA_LICENSE_URL") ?? "https://licensing.vendor.example/api/v1",
                         ClientApiKey = "<CLIENT_API_KEY>",
                         PublicKeyPem = "-----BEGIN PUBLIC KEY-----\n<PUBLIC_KEY_PLACEHOLDER>\n-----END PUBLIC KEY-----",
                     });

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using ValsaRo.Licensing;
 
@@ -60,9 +61,9 @@ namespace SelreNia.Views
             try
             {
                 result = await NorneTra.ActivateAsync(key);
-                // Only ServerUnavailable is retried, and only once, so there are at most two calls
+                // Only ServerUnreachable is retried, and only once, so there are at most two calls
                 // 1.5 s apart. Every other result is final.
-                if (result == ActivationResult.ServerUnavailable)
+                if (result == ActivationResult.ServerUnreachable)
                 {
                     // Try once more after a short pause.
                     await System.Threading.Tasks.Task.Delay(1500);
@@ -71,9 +72,9 @@ namespace SelreNia.Views
             }
             catch
             {
-                // Any exception from either attempt is reported as ServerUnavailable, so the user
+                // Any exception from either attempt is reported as ServerUnreachable, so the user
                 // sees the connection message and LastError, if set.
-                result = ActivationResult.ServerUnavailable;
+                result = ActivationResult.ServerUnreachable;
             }
 
             // On success the controls are never re-enabled because the window closes. An owner
@@ -81,7 +82,7 @@ namespace SelreNia.Views
             if (result == ActivationResult.Success)
             {
                 ShowStatus("Activation successful. Thank you!", StatusKind.Ok);
-                (Owner as MainWindow)?.ApplyLicenseState(full: true);
+                (Owner as MainWindow)?.ApplyLicenseState(valid: true);
                 Close();
                 return;
             }
@@ -90,7 +91,7 @@ namespace SelreNia.Views
             SerialBox.IsEnabled = true;
             string message = MessageFor(result);
             // Server detail is added only for the unreachable case and goes on its own line.
-            if (result == ActivationResult.ServerUnavailable && !string.IsNullOrEmpty(NorneTra.LastError))
+            if (result == ActivationResult.ServerUnreachable && !string.IsNullOrEmpty(NorneTra.LastError))
                 message += $"\n({NorneTra.LastError})";
             ShowStatus(message, StatusKind.Warn);
         }
@@ -100,11 +101,11 @@ namespace SelreNia.Views
         /// </summary>
         private static string MessageFor(ActivationResult r) => r switch
         {
-            ActivationResult.InvalidKey    => "Invalid serial number. Please check that you typed it correctly.",
-            ActivationResult.AppMismatch   => "This serial number does not belong to VU Titler.",
-            ActivationResult.OtherMachine  => "This serial number is already active on another computer. You can deactivate it in the licence portal and activate here again.",
-            ActivationResult.ServerUnavailable => "Could not reach the activation server. Check your internet connection and try again.",
-            ActivationResult.VersionTooOld => "This version is out of date; please update to activate.",
+            ActivationResult.InvalidSerial => "Invalid serial number. Please check that you typed it correctly.",
+            ActivationResult.WrongProduct  => "This serial number does not belong to VU Titler.",
+            ActivationResult.AlreadyActivatedElsewhere => "This serial number is already active on another computer. You can deactivate it in the licence portal and activate here again.",
+            ActivationResult.ServerUnreachable => "Could not reach the activation server. Check your internet connection and try again.",
+            ActivationResult.UpdateRequired => "This version is out of date; please update to activate.",
             _ => "Activation failed. Please try again."
         };
 

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
@@ -379,7 +382,7 @@ public partial class MainWindow : Window
             case "slidesshowtoggle":
                 // Goes through the Play button's handler, so a single command both starts and
                 // stops the slideshow.
-                OnSlidePlay(this, new Avalonia.Interactivity.RoutedEventArgs());
+                BtnSlidePlay_Click(this, new Avalonia.Interactivity.RoutedEventArgs());
                 return (true, null);
             case "externalmonitortoggle":
                 // IsChecked is bool?, so a null state stays null. Flipping it raises the
@@ -434,9 +437,9 @@ public partial class MainWindow : Window
             // Returns the containing list along with the module.
             var found = _multiPlayerWindow.FindModule(template, module);
             // In multi mode the error text comes straight from FindModule.
-            if (found.list == null) return (false, found.error);
-            list = found.list;
-            target = found.target;
+            if (found.elements == null) return (false, found.error);
+            list = found.elements;
+            target = found.el;
         }
         else
         {

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -256,7 +258,7 @@ namespace SelreNia.Views
             try
             {
                 foreach (var c in targets)
-                    CompositionRenderer.Render(c, _elements, _showElements, showCrosses: false);
+                    CompositionRenderer.Render(c, _elements, _showElements);
             }
             finally { CompositionRenderer.KeyMode = false; }
         }

@@ -286,12 +286,12 @@ namespace SelreNia.Views
                 // changed.
                 _multiClockSettingsWindow.Initialize(entries, defaultName,
                     onApply: ApplyToLayer,
-                    onResetOnAir: () => { },
+                    onCommit: () => { },
                     onStart: name => MultiClockControl("start", name),
                     onPause: name => MultiClockControl("pause", name),
                     onStop:  name => MultiClockControl("stop",  name),
-                    onClose: name => { },
-                    onExport: () => SaveClockSettingsToTemplate(inst));
+                    onModuleSelected: name => { },
+                    onSaveToTemplate: () => SaveClockSettingsToTemplate(inst));
                 _multiClockSettingsWindow.Activate();
                 return;
             }
@@ -299,12 +299,12 @@ namespace SelreNia.Views
             _multiClockSettingsWindow = new ClockTimerSettingsWindow();
             _multiClockSettingsWindow.Initialize(entries, defaultName,
                 onApply: ApplyToLayer,
-                onResetOnAir: () => { },
+                onCommit: () => { },
                 onStart: name => MultiClockControl("start", name),
                 onPause: name => MultiClockControl("pause", name),
                 onStop:  name => MultiClockControl("stop",  name),
-                onClose: name => { },
-                onExport: () => SaveClockSettingsToTemplate(inst));
+                onModuleSelected: name => { },
+                onSaveToTemplate: () => SaveClockSettingsToTemplate(inst));
             // Clearing the field on close makes the next open create a fresh window.
             _multiClockSettingsWindow.Closed += (_, _) => _multiClockSettingsWindow = null;
             // Shown without an owner, unlike the single-template clock settings window.
@@ -434,12 +434,12 @@ namespace SelreNia.Views
             {
                 _clockSettingsWindow.Initialize(entries, defaultName,
                     onApply: ApplyClockFromSettings,
-                    onResetOnAir: () => { },
+                    onCommit: () => { },
                     onStart: name => ApplyClockControl("start", name),
                     onPause: name => ApplyClockControl("pause", name),
                     onStop:  name => ApplyClockControl("stop",  name),
-                    onClose: name => { },
-                    onExport: () => SaveClockSettingsToTemplate(_main));
+                    onModuleSelected: name => { },
+                    onSaveToTemplate: () => SaveClockSettingsToTemplate(_main));
                 _clockSettingsWindow.Activate();
                 return;
             }
@@ -447,12 +447,12 @@ namespace SelreNia.Views
             _clockSettingsWindow = new ClockTimerSettingsWindow();
             _clockSettingsWindow.Initialize(entries, defaultName,
                 onApply: ApplyClockFromSettings,
-                onResetOnAir: () => { },
+                onCommit: () => { },
                 onStart: name => ApplyClockControl("start", name),
                 onPause: name => ApplyClockControl("pause", name),
                 onStop:  name => ApplyClockControl("stop",  name),
-                onClose: name => { },
-                onExport: () => SaveClockSettingsToTemplate(_main));
+                onModuleSelected: name => { },
+                onSaveToTemplate: () => SaveClockSettingsToTemplate(_main));
             _clockSettingsWindow.Closed += (_, _) => _clockSettingsWindow = null;
             _clockSettingsWindow.Show(this);
         }

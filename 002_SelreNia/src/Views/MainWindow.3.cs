@@ -314,12 +314,12 @@ public partial class MainWindow : Window
         else
             PreviewBackground.Background = new SolidColorBrush(_backgroundColor);
 
-        CompositionRenderer.Render(PreviewCanvas, _elements, _showElements, bakeTextBoxShadows: true);
+        CompositionRenderer.Render(PreviewCanvas, _elements, _showElements, preserveConditions: true);
         RefreshLivePreview();
         if (_outputWindow != null)
-            CompositionRenderer.Render(_outputWindow.Canvas, _elements, _showElements, bakeTextBoxShadows: true);
-        BmFillRender(_elements, _showElements, previewMode: true);
-        KeyRender(_elements, _showElements, previewMode: true);
+            CompositionRenderer.Render(_outputWindow.Canvas, _elements, _showElements, preserveConditions: true);
+        BmFillRender(_elements, _showElements, true);
+        KeyRender(_elements, _showElements, true);
 
         // While a slideshow plays, the web server keeps its current elements and is not sent row
         // changes.
@@ -407,8 +407,8 @@ public partial class MainWindow : Window
             BakeShadows(_outputWindow.Canvas);
             CompositionRenderer.PlayAnimations(_outputWindow.Canvas, _elements, isIn: false);
         }
-        BmFillPlay(_elements, isIn: false);
-        KeyPlayAnimations(_elements, isIn: false);
+        BmFillPlay(_elements, false);
+        KeyPlayAnimations(_elements, false);
 
         double maxOutMs = 0;
         foreach (var el in _elements)
@@ -515,8 +515,8 @@ public partial class MainWindow : Window
             BakeShadows(_outputWindow.Canvas);
             CompositionRenderer.PlayAnimations(_outputWindow.Canvas, _elements, isIn: true);
         }
-        BmFillPlay(_elements, isIn: true);
-        KeyPlayAnimations(_elements, isIn: true);
+        BmFillPlay(_elements, true);
+        KeyPlayAnimations(_elements, true);
 
         // Kick off any clock that wants to start as soon as the title comes on
         // air — stopwatches and countdowns.

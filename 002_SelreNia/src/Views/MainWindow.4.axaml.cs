@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -73,7 +74,7 @@ public partial class MainWindow : Window
   /// (10,0) and (0,10). The absolute source and destination rects make it repeat every 20 px
   /// whatever size the target is.
   /// </summary>
-  private static VisualBrush CreateCheckerBrush()
+  internal static VisualBrush CreateCheckerBrush()
   {
     var size1 = 10;
     var rect1 = new Rectangle { Width = size1, Height = size1, Fill = new SolidColorBrush(Color.Parse("#FFAAAAAA")) };
@@ -103,6 +104,39 @@ public partial class MainWindow : Window
   // ── Window lifecycle ──────────────────────────────────────────────────────
 
   private static readonly DateTime ExpiryDate = new(2090, 7, 30);
+
+  // The update server. SELRENIA_UPDATE_URL points it elsewhere for runs (the stand-in in stubs/UpdateServer).
+  private static readonly string UpdateUrl = Environment.GetEnvironmentVariable("SELRENIA_UPDATE_URL") ?? "https://updates.example";
+
+  /// <summary>
+  /// Past ExpiryDate the user is told and the program quits. Environment.Exit rather than Close:
+  /// closing saves the settings, and this runs before the saved ones are restored.
+  /// </summary>
+  private async Task CheckExpiryAndQuitIfNeededAsync()
+  {
+    if (DateTime.Today <= ExpiryDate) return;
+    await new UpdateForm($"This version expired on {ExpiryDate:yyyy-MM-dd}.\n\nPlease install the latest version.",
+      "https://updates.example").ShowDialog(this);
+    Environment.Exit(0);
+  }
+
+  /// <summary>The newest published version (the update server's version.txt), null on any failure.</summary>
+  private static async Task<Version?> GetLatestVersionAsync()
+  {
+    try
+    {
+      using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+      var text = await http.GetStringAsync(UpdateUrl.TrimEnd('/') + "/version.txt");
+      return Version.TryParse(text.Trim(), out var v) ? v : null;
+    }
+    catch
+    {
+      return null;
+    }
+  }
+
+  /// <summary>Writes a failure to the error log (for windows that have no log of their own).</summary>
+  public static void LogError(string context, Exception ex) => CrashGuard.Log(context, ex);
 
   private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
   {

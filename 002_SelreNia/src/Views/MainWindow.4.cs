@@ -428,8 +428,8 @@ public partial class MainWindow : Window
             // The first layer in the list goes on top inside the canvas
             canvas.ZIndex = layerOrder.Count - i;
 
-            CompositionRenderer.Render(canvas, byLayer[layerId], preloadMedia: true,
-                keepMediaRunning, deferAnimations: false);
+            CompositionRenderer.Render(canvas, byLayer[layerId], true,
+                keepMediaRunning, false);
         }
         }
         finally
@@ -472,8 +472,8 @@ public partial class MainWindow : Window
         if (keepKey) CompositionRenderer.KeyMode = true;
         try
         {
-            CompositionRenderer.Render(canvas, elements, preloadMedia: true,
-                keepMediaRunning, deferAnimations: false);
+            CompositionRenderer.Render(canvas, elements, true,
+                keepMediaRunning, false);
         }
         finally
         {
@@ -658,7 +658,7 @@ public partial class MainWindow : Window
         BmSetCanvasSize(w, h);
 
         foreach (var root in MultiTargetCanvases())
-            CompositionRenderer.Render(root, elements, preloadMedia: true, keepMediaRunning, deferAnimations: false);
+            CompositionRenderer.Render(root, elements, true, keepMediaRunning, false);
 
         // With playAnimations false the layered canvases are not redrawn and keep their previous
         // children, while the web state is still updated.

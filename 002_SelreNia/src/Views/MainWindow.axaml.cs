@@ -16,10 +16,10 @@ public partial class MainWindow : Window
 {
     int SlideshowKeyFadeInDurationMs;
     int SlideshowKeyFadeOutDurationMs;
-    readonly TemplateInstance _main;
-    readonly WebPanelServer _webServer;
-    readonly SlideShowService _slideShow;
-    List<SlideShowItem> _slideItems;
+    readonly TemplateInstance _main = new TemplateInstance();
+    readonly WebPanelServer _webServer = new WebPanelServer();
+    readonly SlideShowService _slideShow = new SlideShowService();
+    List<SlideShowItem> _slideItems = new();
     bool _slideLoop;
     string _lastSlideListPath;
     DispatcherTimer _tickerFileWatchTimer;
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     int _comb4kOffset;
     private Color _backgroundColor = Color.FromRgb(255, 0, 255);
     private int _bgColorIndex = 3;
-    private List<(string Dns, string Ip)> _adapters = new();
+    private List<(string Name, string Ip)> _adapters = new();
     private readonly List<Border> _bgBorders = new();
     private ModulesWindow _modulesWindow;
     private SlideShowSettingsWindow _slideSettingsWindow;

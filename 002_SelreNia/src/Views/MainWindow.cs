@@ -38,7 +38,7 @@ namespace SelreNia.Views
                     // main-template checks below apply.
                     return action == "templatetoggle"
                         ? _multiPlayerWindow.TogglePlayByName(tag)
-                        : _multiPlayerWindow.SetPlay(tag, start: action == "templatestart");
+                        : _multiPlayerWindow.SetPlay(tag, play: action == "templatestart");
                 }
                 // A template without a name answers to "(main)". Names are compared
                 // case-insensitively.
@@ -152,7 +152,7 @@ namespace SelreNia.Views
                 case ControlEffect.RenderImage:
                     if (_multiMode && _multiPlayerWindow != null)
                         _multiPlayerWindow.ApplyModuleRender(e,
-                            imageCache: ef == ControlEffect.RenderImage,
+                            cache: ef == ControlEffect.RenderImage,
                             full: ef == ControlEffect.RenderFull || ef == ControlEffect.ModuleVisibility);
                     else
                         ApplyMainRenderEffect(ef);
@@ -228,11 +228,11 @@ namespace SelreNia.Views
                 return;
             }
             // 1. Preview – mindig frissül
-            CompositionRenderer.Render(PreviewCanvas, elements, _showElements, fill: fill);
+            CompositionRenderer.Render(PreviewCanvas, elements, _showElements, preserveConditions: fill);
 
             // 2. Külső képernyő – ha nyitva van
             if (_outputWindow != null)
-                CompositionRenderer.Render(_outputWindow.Canvas, elements, _showElements, fill: fill);
+                CompositionRenderer.Render(_outputWindow.Canvas, elements, _showElements, preserveConditions: fill);
 
             // 3–5. BlackMagic fill, key, Web Panel
             BmFillRender(elements, _showElements, fill);
@@ -456,7 +456,7 @@ namespace SelreNia.Views
                 // The adapter is matched by its saved IP. If no adapter has that IP, the selection
                 // stays unchanged.
                 for (int i = 0; i < _adapters.Count; i++)
-                    if (_adapters[i].ip == s.AdapterIp) { CbAdapter.SelectedIndex = i; break; }
+                    if (_adapters[i].Ip == s.AdapterIp) { CbAdapter.SelectedIndex = i; break; }
             }
 
             // Port
@@ -571,7 +571,7 @@ namespace SelreNia.Views
                             "kimenet) letiltódnak.");
                         break;
                     case LicenseStatus.Expired:
-                    case LicenseStatus.Locked:
+                    case LicenseStatus.NotActivated:
                         ApplyLicenseState(false);
                         break;
                 }
@@ -650,12 +650,16 @@ namespace SelreNia.Views
                 BasicScoreboard = AppSettings.Load().BasicScoreboard,
                 RemoteTemplatesShowClockValues = AppSettings.Load().RemoteTemplatesShowClockValues,
                 RemoteTemplatesEnabled = AppSettings.Load().RemoteTemplatesEnabled,
+                MultiPlayerGridView = AppSettings.Load().MultiPlayerGridView,
+                MultiPlayerGridCompact = AppSettings.Load().MultiPlayerGridCompact,
+                AnimDialogWidth = AppSettings.Load().AnimDialogWidth,
+                AnimPreviewExpanded = AppSettings.Load().AnimPreviewExpanded,
             };
             // Adapter IP mentése indexből
             int adapterIdx = CbAdapter.SelectedIndex;
             // The adapter is saved by IP, not by index.
             if (adapterIdx >= 0 && adapterIdx < _adapters.Count)
-                s.AdapterIp = _adapters[adapterIdx].ip;
+                s.AdapterIp = _adapters[adapterIdx].Ip;
 
             return s;
         }

@@ -41,14 +41,14 @@ public partial class OutputWindow : Window
     /// </summary>
     public void RenderElements(List<VisualElement> elements, bool scaleToOutput)
     {
-        CompositionRenderer.Render(OutputCanvas, elements, scaleToOutput, skipBackground: false, keepSquare: false);
+        CompositionRenderer.Render(OutputCanvas, elements, scaleToOutput, false, false);
         ReattachSlides();
     }
 
     public void ClearTemplates()
     {
         CompositionRenderer.Render(OutputCanvas,
-            new List<VisualElement>(), false, skipBackground: false, keepSquare: true);
+            new List<VisualElement>(), false, false, true);
         ReattachSlides();
     }
 
