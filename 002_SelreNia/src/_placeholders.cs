@@ -1,1 +1,0 @@
-namespace SelreNia.Views { public class KeyWindow : Avalonia.Controls.Window { } }
