@@ -378,4 +378,59 @@ public partial class TemplateEditorWindow : Window
 
         return jObj;
     }
+
+    /// <summary>
+    /// Builds the template file: the canvas size, then each group with its elements in list order.
+    /// Group flags are JSON booleans, as the loaders read them with GetBoolean.
+    /// </summary>
+    private string ExportToTemplateJson()
+    {
+        var groups = new JsonArray();
+        foreach (var g in _groups)
+        {
+            var gObj = new JsonObject { ["name"] = g.Name, ["visible"] = g.IsVisible, ["locked"] = g.IsLocked };
+            // As for modules, a group animation is written only when its type is not "None".
+            if (g.AnimationIn != null && g.AnimationIn.Type != "None")
+                gObj["AnimationIn"] = SerializeAnimationWithClipFix(g.AnimationIn);
+            if (g.AnimationOut != null && g.AnimationOut.Type != "None")
+                gObj["AnimationOut"] = SerializeAnimationWithClipFix(g.AnimationOut);
+            var elements = new JsonArray();
+            foreach (var m in g.Modules)
+                elements.Add(CreateModuleJsonObject(m));
+            gObj["elements"] = elements;
+            groups.Add(gObj);
+        }
+
+        var root = new JsonObject
+        {
+            ["schemaVersion"] = 1,
+            ["canvas"] = new JsonObject { ["width"] = (int)EditorCanvas.Width, ["height"] = (int)EditorCanvas.Height },
+            ["groups"] = groups,
+        };
+        var sb = new System.Text.StringBuilder();
+        WriteJsonBlock(root, sb, 0);
+        return sb.ToString();
+    }
+
+    /// <summary>
+    /// Writes a brush as { "Brush": { ... } }, the container ParseBrushFromJson and the composition
+    /// parser read. Points and stop positions are invariant-culture text.
+    /// </summary>
+    private static JsonObject CreateBrushJsonObject(BrushData brush)
+    {
+        var b = new JsonObject { ["Type"] = brush.Type, ["Color"] = brush.Color };
+        if (!string.IsNullOrEmpty(brush.StartPoint)) b["StartPoint"] = brush.StartPoint;
+        if (!string.IsNullOrEmpty(brush.EndPoint)) b["EndPoint"] = brush.EndPoint;
+        if (brush.Stops != null && brush.Stops.Count > 0)
+        {
+            var stops = new JsonArray();
+            foreach (var s in brush.Stops)
+                stops.Add(new JsonObject { ["Color"] = s.Color, ["Position"] = s.Position.ToString(CultureInfo.InvariantCulture) });
+            b["Brush.Stops"] = new JsonObject { ["GradientStop"] = stops };
+        }
+        return new JsonObject { ["Brush"] = b };
+    }
+
+    /// <summary>Two spaces per level.</summary>
+    private static void WriteJsonIndent(System.Text.StringBuilder sb, int indent) => sb.Append(' ', indent * 2);
 }

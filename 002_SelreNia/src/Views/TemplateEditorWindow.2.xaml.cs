@@ -728,5 +728,56 @@ namespace SelreNia.Views
             box.Focus();
             box.SelectAll();
         }
+
+        // Find & Replace over the text of every text and ticker module (table cells included).
+        // Replace All is one undo step; a search that matches nothing changes nothing.
+        private async void BtnFindReplaceText_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            var dialog = new Window
+            {
+                Title = "Find & Replace",
+                Width = 380,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                CanResize = false,
+                ShowInTaskbar = false
+            };
+            var findBox = new TextBox { PlaceholderText = "Find" };
+            var replaceBox = new TextBox { PlaceholderText = "Replace with" };
+            var info = new TextBlock();
+            var replaceBtn = new Button { Content = "Replace All", IsDefault = true };
+            var closeBtn = new Button { Content = "Close", IsCancel = true };
+            replaceBtn.Click += (_, _) =>
+            {
+                var find = findBox.Text ?? "";
+                if (find.Length == 0) return;
+                int count = 0;
+                foreach (var m in _groups.SelectMany(g => g.Modules))
+                {
+                    if ((m.Type != ModuleType.Text && m.Type != ModuleType.Ticker) || m.Text == null || !m.Text.Contains(find)) continue;
+                    m.Text = m.Text.Replace(find, replaceBox.Text ?? "");
+                    RefreshModuleCanvas(m);
+                    count++;
+                }
+                info.Text = $"{count} module(s) changed.";
+                if (count > 0)
+                {
+                    RefreshCanvasZOrder();
+                    SaveState("Find & Replace");
+                }
+            };
+            closeBtn.Click += (_, _) => dialog.Close();
+
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(replaceBtn);
+            buttons.Children.Add(closeBtn);
+            var sp = new StackPanel { Margin = new Thickness(16), Spacing = 8 };
+            sp.Children.Add(findBox);
+            sp.Children.Add(replaceBox);
+            sp.Children.Add(info);
+            sp.Children.Add(buttons);
+            dialog.Content = sp;
+            await dialog.ShowDialog(this);
+        }
     }
 }

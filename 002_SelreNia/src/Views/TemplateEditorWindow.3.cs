@@ -134,11 +134,11 @@ public partial class TemplateEditorWindow : Window
                 _isRenaming = false;
                 if (group.Name != oldName)
                     Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
-                PopulateGroupList();
+                RefreshGroupList();
             }
-            else if (e.Key == Key.Escape) { _isRenaming = false; PopulateGroupList(); }
+            else if (e.Key == Key.Escape) { _isRenaming = false; RefreshGroupList(); }
         };
-        tb.LostFocus += (_, __) => { if (_isRenaming) { var oldName = group.Name; group.Name = tb.Text ?? oldName; _isRenaming = false; if (group.Name != oldName) Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background); PopulateGroupList(); } };
+        tb.LostFocus += (_, __) => { if (_isRenaming) { var oldName = group.Name; group.Name = tb.Text ?? oldName; _isRenaming = false; if (group.Name != oldName) Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background); RefreshGroupList(); } };
         tb.Focus();
         tb.SelectAll();
     }
@@ -165,7 +165,7 @@ public partial class TemplateEditorWindow : Window
                     Dispatcher.UIThread.Post(() => GroupList.InvalidateArrange());
                 }
             }
-            else if (e.Key == Key.Escape) { _isRenaming = false; PopulateGroupList(); }
+            else if (e.Key == Key.Escape) { _isRenaming = false; RefreshGroupList(); }
         };
         tb.LostFocus += (_, __) => {
             if (_isRenaming) {
@@ -237,9 +237,9 @@ public partial class TemplateEditorWindow : Window
                 }
                 _isRenaming = false;
                 Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
-                PopulateGroupList();
+                RefreshGroupList();
             }
-            else if (e.Key == Key.Escape) { _isRenaming = false; PopulateGroupList(); }
+            else if (e.Key == Key.Escape) { _isRenaming = false; RefreshGroupList(); }
         };
         tb.LostFocus += (_, __) =>
         {
@@ -253,7 +253,7 @@ public partial class TemplateEditorWindow : Window
                 }
                 _isRenaming = false;
                 Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
-                PopulateGroupList();
+                RefreshGroupList();
             }
         };
         tb.Focus();
@@ -301,9 +301,9 @@ public partial class TemplateEditorWindow : Window
                         snapshot[i].Name = $"{template}_{i + 1}";
                 _isRenaming = false;
                 Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
-                PopulateGroupList();
+                RefreshGroupList();
             }
-            else if (e.Key == Key.Escape) { _isRenaming = false; PopulateGroupList(); }
+            else if (e.Key == Key.Escape) { _isRenaming = false; RefreshGroupList(); }
         };
         tb.LostFocus += (_, __) =>
         {
@@ -315,7 +315,7 @@ public partial class TemplateEditorWindow : Window
                         snapshot[i].Name = $"{template}_{i + 1}";
                 _isRenaming = false;
                 Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
-                PopulateGroupList();
+                RefreshGroupList();
             }
         };
         tb.Focus();

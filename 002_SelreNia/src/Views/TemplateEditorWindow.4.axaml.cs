@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -129,7 +131,7 @@ public partial class TemplateEditorWindow : Window
         if (hit.Type == ModuleType.Image)
         {
             // Not awaited; LoadImageForModule catches its own errors after the picker returns.
-            _ = LoadImageForModule(hit);
+            LoadImageForModule(hit);
             e.Handled = true;
             return;
         }
@@ -722,6 +724,19 @@ public partial class TemplateEditorWindow : Window
         _ = dialog.ShowDialog(this);
 
         return tcs.Task;
+    }
+
+    private static class TemplateDefaults
+    {
+        /// <summary>The New dialog's canvas sizes; the first is preselected.</summary>
+        public static readonly (int Width, int Height, string Label)[] CommonResolutions =
+        {
+            (1920, 1080, "Full HD"),
+            (3840, 2160, "4K UHD"),
+            (1280, 720, "HD"),
+            (1080, 1920, "Full HD Portrait"),
+            (7680, 4320, "8K UHD"),
+        };
     }
 
     // Save Event

@@ -65,7 +65,7 @@ public partial class TemplateEditorWindow : Window
 
         public async void OnReloadClick(object? sender, RoutedEventArgs e)
         {
-            await Editor.ReloadTableData(Table, alsoRefreshProperties: false, forceRebuild: true);
+            await Editor.ReloadTableData(Table, onlyIfChanged: false, saveUndo: true);
         }
 
         public void OnSettingsClick(object? sender, RoutedEventArgs e)
@@ -81,7 +81,7 @@ public partial class TemplateEditorWindow : Window
 
         public async void OnReloadClick(object? sender, RoutedEventArgs e)
         {
-            await Editor.ReloadChartData(Chart, false, true);
+            await Editor.ReloadChartDataAsync(Chart, false, true);
         }
 
         public void OnSettingsClick(object? sender, RoutedEventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -155,6 +156,32 @@ public partial class TemplateEditorWindow
         // Zero-size tables never reload; this also disables the menu item.
         if (a.TableRows <= 0 || a.TableColumns <= 0) return false;
         return TableSourceConfig(a).IsValid;
+    }
+
+    /// <summary>Reads a table module's data source, with the table's header-row and auto-order
+    /// rules, and hands the cells to ApplyTableDataReloadTo. With onlyIfChanged, nothing is
+    /// reloaded unless the source stamp changed.</summary>
+    private async Task<bool> ReloadTableData(ModuleItem a, bool onlyIfChanged = false, bool saveUndo = true)
+    {
+        if (!CanReloadTableData(a)) return false;
+        var cfg = TableSourceConfig(a);
+        var (probeOk, stamp) = await DataSourceReader.ProbeAsync(cfg);
+        if (!probeOk) return false;
+        _tableSourceStamps.TryGetValue(a, out var prevStamp);
+        if (onlyIfChanged && stamp != null && stamp == prevStamp) return false;
+        try
+        {
+            var (rows, cols, cells, stampNow) = await DataSourceReader.ReadAsync(cfg, onlyIfChanged);
+            if (onlyIfChanged && stampNow == prevStamp) return false;
+            _tableSourceStamps[a] = stampNow;
+            // The same steps as the settings dialog's reload: drop the heading line, then sort.
+            if (a.TableHeaderRow) (rows, cells) = TableSettingsWindow.StripHeaderRow(rows, cells);
+            if (rows <= 0 || cols <= 0) return false;
+            if (a.TableAutoOrder) cells = TableSettingsWindow.SortCellsByFirstColumn(rows, cols, cells);
+            ApplyTableDataReloadTo(a, cfg.Location, rows, a.TableReloadRows, cells, saveUndo);
+            return true;
+        }
+        catch { return false; }
     }
 
     private void ShowTableContextMenu(ModuleItem a)

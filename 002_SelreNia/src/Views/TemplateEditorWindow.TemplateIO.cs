@@ -436,6 +436,10 @@ public partial class TemplateEditorWindow
         catch { }
         return (0, 0);
     }
+
+    /// <summary>Reads a JSON string array into a new list; a null entry becomes "".</summary>
+    private static List<string> ReadStringArray(JsonElement arr)
+        => arr.EnumerateArray().Select(e => e.GetString() ?? "").ToList();
     /// <summary>
     /// Returns the name unchanged when it is free. Otherwise it appends _i1, _i2 and so on until
     /// one is free. With "Logo" and "Logo_i1" taken, the result is "Logo_i2". The result is not

@@ -633,4 +633,33 @@ public partial class TemplateEditorWindow : Window
         RefreshGroupList();
         RefreshCanvasZOrder();
     }
+
+    private void PerformGroupDrop()
+    {
+        if (_draggedGroup == null || _dragInsertIndex < 0) return;
+
+        // As with modules, dragging a group of a multi-selection moves every selected group. They
+        // keep their list order.
+        var groupsToDrop = (_selectedGroups.Count > 1 && _selectedGroups.Contains(_draggedGroup)
+                ? _selectedGroups.ToList()
+                : new List<GroupItem> { _draggedGroup })
+            .OrderBy(g => _groups.IndexOf(g))
+            .ToList();
+
+        // _dragInsertIndex is a group index (UpdateGroupDragInsertPosition); _groups.Count means
+        // the end. Dropping onto one of the dragged groups changes nothing.
+        if (_dragInsertIndex < _groups.Count && groupsToDrop.Contains(_groups[_dragInsertIndex])) return;
+
+        // The groups land before the target group. Dragged groups above it shift it up once they
+        // are removed: with [A,B,C,D], dropping A onto C gives [B,A,C,D].
+        var targetIndex = _dragInsertIndex - groupsToDrop.Count(g => _groups.IndexOf(g) < _dragInsertIndex);
+        foreach (var g in groupsToDrop)
+            _groups.Remove(g);
+        foreach (var g in groupsToDrop)
+            _groups.Insert(targetIndex++, g);
+
+        SaveState("PerformGroupDrop");
+        RefreshGroupList();
+        RefreshCanvasZOrder();
+    }
 }

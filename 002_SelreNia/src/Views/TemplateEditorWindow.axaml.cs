@@ -204,6 +204,167 @@ namespace SelreNia.Views
             return data;
         }
 
+        /// <summary>
+        /// Reads one template element back into a module, the inverse of CreateModuleJsonObject, and
+        /// puts its canvas element on the canvas. An unknown type gives null. A key the writer left
+        /// out because it held the default reads as that default; settings are text, but JSON
+        /// numbers are read too.
+        /// </summary>
+        private ModuleItem ParseModuleFromJson(JsonElement el, GroupItem group)
+        {
+            string S(string key) => !el.TryGetProperty(key, out var v) ? null
+                : v.ValueKind == JsonValueKind.String ? v.GetString()
+                : v.ValueKind == JsonValueKind.Number ? v.GetRawText() : null;
+            double Num(string t, double def) => double.TryParse(t, System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : def;
+            double D(string key, double def) => Num(S(key), def);
+            double P(string obj, string key) => el.TryGetProperty(obj, out var o) && o.TryGetProperty(key, out var v) ? v.GetDouble() : 0;
+            List<string> L(string key, char sep, List<string> def) => S(key) is { } t
+                ? new List<string>(sep == '|' && t.Length == 0 ? Array.Empty<string>() : t.Split(sep)) : def;
+
+            ModuleType type;
+            switch (S("type"))
+            {
+                case "textblock": type = ModuleType.Text; break;
+                case "ticker": type = ModuleType.Ticker; break;
+                case "clock": type = ModuleType.Clock; break;
+                case "rectangle": type = ModuleType.Rectangle; break;
+                case "ellipse": type = ModuleType.Ellipse; break;
+                case "triangle": type = ModuleType.Triangle; break;
+                case "image": type = ModuleType.Image; break;
+                case "table": type = ModuleType.Table; break;
+                case "chart": type = ModuleType.Chart; break;
+                default: return null;
+            }
+
+            var m = new ModuleItem
+            {
+                Name = S("name") ?? "Module",
+                Type = type,
+                Bounds = new Rect(P("position", "x"), P("position", "y"), P("size", "width"), P("size", "height")),
+                IsVisible = S("Visible") != "False",
+                IsLocked = S("Locked") == "True",
+                ParentGroup = group,
+            };
+
+            // Each type has its own fill and stroke keys ("Rectangle.Fill", "Image.Stroke", ...).
+            foreach (var p in new[] { "TextBlock", "Rectangle", "Ellipse", "Triangle", "Image" })
+            {
+                if (el.TryGetProperty(p + ".Fill", out var f)) m.Fill = ParseBrushFromJson(f);
+                if (el.TryGetProperty(p + ".Stroke", out var st)) m.Stroke = ParseBrushFromJson(st);
+            }
+            m.Stroke.StrokeThickness = D("StrokeThickness", 0);
+            m.CornerRadiusTopLeft = D("CornerRadiusTopLeft", 0);
+            m.CornerRadiusTopRight = D("CornerRadiusTopRight", 0);
+            m.CornerRadiusBottomLeft = D("CornerRadiusBottomLeft", 0);
+            m.CornerRadiusBottomRight = D("CornerRadiusBottomRight", 0);
+            m.SkewX = D("SkewX", 0);
+            m.SkewY = D("SkewY", 0);
+            m.Rotation = D("Rotation", 0);
+            m.ShadowBlurRadius = D("ShadowBlurRadius", 0);
+            m.ShadowOffsetX = D("ShadowOffsetX", 0);
+            m.ShadowOffsetY = D("ShadowOffsetY", 0);
+
+            // Text, ticker and clock
+            m.Text = S("Text");
+            m.FontSize = (int)D("FontSize", m.FontSize);
+            m.FontFamily = S("FontFamily") ?? m.FontFamily;
+            m.FontWeight = S("FontWeight") ?? m.FontWeight;
+            m.FontStyle = S("FontStyle") ?? m.FontStyle;
+            m.TextAlign = S("TextAlign") ?? m.TextAlign;
+            m.VerticalAlign = S("VerticalAlign") ?? m.VerticalAlign;
+            m.TextWordWrapping = S("TextWordWrapping") ?? m.TextWordWrapping;
+            m.AutoSize = S("AutoSize") ?? m.AutoSize;
+            m.TextTransform = S("TextTransform") ?? m.TextTransform;
+            m.TextBoxAutoSize = S("TextBoxAutoSize") ?? m.TextBoxAutoSize;
+            m.TextBoxAnchor = S("TextBoxAnchor") ?? m.TextBoxAnchor;
+            m.TextBoxPaddingTop = D("TextBoxPaddingTop", m.TextBoxPaddingTop);
+            m.TextBoxPaddingRight = D("TextBoxPaddingRight", m.TextBoxPaddingRight);
+            m.TextBoxPaddingBottom = D("TextBoxPaddingBottom", m.TextBoxPaddingBottom);
+            m.TextBoxPaddingLeft = D("TextBoxPaddingLeft", m.TextBoxPaddingLeft);
+            if (el.TryGetProperty("TextBoxBackground", out var tbBg)) m.TextBoxBackground = ParseBrushFromJson(tbBg);
+            m.TextBoxCornerRadius = D("TextBoxCornerRadius", 0);
+            if (el.TryGetProperty("TextBoxStroke", out var tbSt)) m.TextBoxStroke = ParseBrushFromJson(tbSt);
+            m.TextBoxStrokeThickness = D("TextBoxStrokeThickness", 0);
+            m.ScrollSpeed = D("ScrollSpeed", m.ScrollSpeed);
+            m.TextSource = S("TextSource") ?? m.TextSource;
+            m.FilePath = S("FilePath");
+            m.GapSize = D("GapSize", m.GapSize);
+            m.ClockType = S("ClockType") ?? m.ClockType;
+            m.CountdownHours = (int)D("CountdownHours", m.CountdownHours);
+            m.CountdownMinutes = (int)D("CountdownMinutes", m.CountdownMinutes);
+            m.CountdownSeconds = (int)D("CountdownSeconds", m.CountdownSeconds);
+            m.TargetDateTime = S("TargetDateTime") ?? "";
+            m.ClockFormat = S("ClockFormat") ?? m.ClockFormat;
+            m.ShowHours = S("ShowHours") != "False";
+            m.ZeroPadHours = S("ZeroPadHours") != "False";
+            m.AutoStart = S("AutoStart") == "True";
+            m.KeepRunningOffAir = S("KeepRunningOffAir") == "True";
+
+            // Image
+            m.ImagePath = S("ImagePath");
+            m.ImageAlign = S("ImageAlign") ?? m.ImageAlign;
+            m.ImageBitmap = ResolveImage(m.ImagePath);
+
+            // Table. Flags the writer keeps only when they differ from the model default read
+            // back the other way round (TableAutoOrder, TableAutoRefresh, and the spacings as 0).
+            m.TableSourceLocation = S("TableSourceLocation");
+            m.TableSourceKind = S("TableSourceKind") ?? m.TableSourceKind;
+            m.TableRows = (int)D("TableRows", 0);
+            m.TableColumns = (int)D("TableColumns", 0);
+            m.TableColumnWidths = new List<double>();
+            foreach (var w in (S("TableColumnWidths") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+                m.TableColumnWidths.Add(Num(w, 0));
+            m.TableColumnSpacing = D("TableColumnSpacing", 0);
+            m.TableRowSpacing = D("TableRowSpacing", 0);
+            m.TableGridColor = S("TableGridColor") ?? m.TableGridColor;
+            m.TableBackgroundColor = S("TableBackgroundColor") ?? m.TableBackgroundColor;
+            m.TableFontSize = (int)D("TableFontSize", m.TableFontSize);
+            m.TableRowColors = L("TableRowColors", ';', m.TableRowColors);
+            m.TableColumnColors = L("TableColumnColors", ';', m.TableColumnColors);
+            m.TableAutoOrder = S("TableAutoOrder") == "True";
+            m.TableHeaderRow = S("TableHeaderRow") != "False";
+            m.TableReloadRows = S("TableReloadRows") != "False";
+            m.TableAutoRefresh = S("TableAutoRefresh") == "True";
+            m.TableRefreshSeconds = D("TableRefreshSeconds", m.TableRefreshSeconds);
+            m.TableRefreshOnlyOnChange = S("TableRefreshOnlyOnChange") != "False";
+            m.TableRefreshPaused = S("TableRefreshPaused") == "True";
+            m.TableAutoAnimTarget = S("TableAutoAnimTarget") ?? m.TableAutoAnimTarget;
+            m.TableAutoAnimType = S("TableAutoAnimType") ?? m.TableAutoAnimType;
+            m.TableAutoAnimDuration = D("TableAutoAnimDuration", m.TableAutoAnimDuration);
+            m.TableAutoAnimDelay = D("TableAutoAnimDelay", m.TableAutoAnimDelay);
+
+            // Chart. Its lists are joined with '|'.
+            m.ChartSourceLocation = S("ChartSourceLocation");
+            m.ChartSourceKind = S("ChartSourceKind") ?? m.ChartSourceKind;
+            m.ChartHeaderRow = S("ChartHeaderRow") != "False";
+            m.ChartAutoRefresh = S("ChartAutoRefresh") == "True";
+            m.ChartRefreshSeconds = D("ChartRefreshSeconds", m.ChartRefreshSeconds);
+            m.ChartRefreshOnlyOnChange = S("ChartRefreshOnlyOnChange") != "False";
+            m.ChartRefreshPaused = S("ChartRefreshPaused") == "True";
+            m.ChartSeriesNames = L("ChartSeriesNames", '|', m.ChartSeriesNames);
+            m.ChartSeriesColors = L("ChartSeriesColors", '|', m.ChartSeriesColors);
+            m.ChartSeriesData = L("ChartSeriesData", '|', m.ChartSeriesData);
+            m.ChartBackgroundColor = S("ChartBackgroundColor") ?? m.ChartBackgroundColor;
+            m.ChartLegendFontSize = D("ChartLegendFontSize", m.ChartLegendFontSize);
+            m.ChartDataAnimType = S("ChartDataAnimType") ?? m.ChartDataAnimType;
+            m.ChartDataAnimDuration = D("ChartDataAnimDuration", m.ChartDataAnimDuration);
+
+            if (el.TryGetProperty("AnimationIn", out var aIn)) m.AnimationIn = DeserAnim(aIn.GetRawText()) ?? new SelreNia.Models.ModuleAnimation();
+            if (el.TryGetProperty("AnimationOut", out var aOut)) m.AnimationOut = DeserAnim(aOut.GetRawText()) ?? new SelreNia.Models.ModuleAnimation();
+
+            // Text left out because it matched the type's default gets that default back.
+            ApplyDefaultModuleText(m);
+
+            m.CanvasElement = CreateCanvasElement(m);
+            if (m.CanvasElement != null)
+            {
+                m.CanvasElement.IsVisible = group.IsVisible && m.IsVisible;
+                EditorCanvas.Children.Add(m.CanvasElement);
+            }
+            return m;
+        }
+
         private IBrush CreateBrushFromData(BrushData data)
         {
             // A gradient type with no stops falls through to a solid fill of data.Color.

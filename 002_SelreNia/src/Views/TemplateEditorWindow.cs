@@ -73,7 +73,7 @@ namespace SelreNia.Views
             // The selection is snapshotted because it can change while a reload is awaited. Charts
             // reload one after another.
             foreach (var chart in _selectedModules.Where(m => m.Type == ModuleType.Chart).ToList())
-                await ReloadChartData(chart);
+                await ReloadChartDataAsync(chart, false, true);
         }
 
         private List<ModuleItem> AllChartModules() =>
@@ -105,7 +105,7 @@ namespace SelreNia.Views
                 // EffectiveRefreshSeconds of 30, a chart reloaded now is skipped until 30 seconds
                 // later.
                 _chartNextRefresh[chart] = now.AddSeconds(ChartSourceConfig(chart).EffectiveRefreshSeconds);
-                await ReloadChartData(chart, onlyIfChanged: chart.ChartRefreshOnlyOnChange, saveUndo: false);
+                await ReloadChartDataAsync(chart, onlyIfChanged: chart.ChartRefreshOnlyOnChange, saveUndo: false);
             }
         }
 
@@ -115,7 +115,7 @@ namespace SelreNia.Views
                 SelectModule(chart);
             // Reload is enabled only when the chart's source configuration is valid.
             var reload = new MenuItem { Header = "Reload Data", IsEnabled = ChartSourceConfig(chart).IsValid };
-            reload.Click += async (s, e) => await ReloadChartData(chart);
+            reload.Click += async (s, e) => await ReloadChartDataAsync(chart, false, true);
             var settings = new MenuItem { Header = "Chart Settings..." };
             settings.Click += (s, e) => OpenChartSettings(chart);
             // One menu is reused, and its items are rebuilt each time so the handlers act on the

@@ -128,6 +128,33 @@ public partial class TemplateEditorWindow : Window
     private System.Timers.Timer? _rotationDebounceTimer;
     private System.Timers.Timer? _shadowDebounceTimer;
 
+    public TemplateEditorWindow()
+    {
+        InitializeComponent();
+
+        // A blank editor holds one group, like a new template, and starts on the Select tool.
+        _groupCounter = 1;
+        _groups.Add(new GroupItem { Name = "Group1" });
+        OnSelectTool(null, null!);
+
+        InitializeFontFamilyComboBox();
+        InitializeFontSizeNumericUpDown();
+        StartTableAutoRefresh();
+
+        // The blank state is the undo baseline and counts as saved, so closing it at once does
+        // not prompt.
+        SaveState("TemplateEditorWindow");
+        _lastSavedFingerprint = StateFingerprint();
+
+        UpdateCopyPasteButtons();
+        UpdateSnappingButton();
+        UpdateSafeAreaButton();
+        UpdateCornerRadiusLinkButton();
+        UpdateToolbarForSelection();
+        UpdateTemplateTitle(null);
+        RefreshGroupList();
+    }
+
     // ===== Canvas zoom (Fit, 100%, 200%, 400%) and panning =====
 
     private void OnToggleCanvasZoom(object? sender, RoutedEventArgs e)
