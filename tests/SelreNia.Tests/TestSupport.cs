@@ -6,10 +6,10 @@ using Avalonia.Headless;
 
 namespace SelreNia.Tests;
 
-/// <summary>Headless Avalonia for tests that decode bitmaps (the program's own App is not in the build yet).</summary>
-public class TestApp : Application
+/// <summary>The program's own App (its styles and resources) on the headless platform, with Skia so bitmaps decode.</summary>
+public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<SelreNia.App>()
         .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
