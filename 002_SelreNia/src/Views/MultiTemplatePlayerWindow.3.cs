@@ -176,6 +176,8 @@ public partial class MultiTemplatePlayerWindow : Window
             row.ExcelName.Text = config.DisplayName;
             UpdateRowIndicator(row);
             RefreshRowOutput(row);
+            // The list was saved before this restore finished, so save again to keep the source.
+            AutoSave();
         }
         catch
         {
