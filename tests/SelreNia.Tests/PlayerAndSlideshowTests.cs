@@ -141,6 +141,14 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         var message = Assert.Single(player.OwnedWindows);
         Assert.StartsWith("Without activation you can load up to 2 templates", ((TextBlock)message.Content!).Text);
         Assert.Equal(2, TemplateListFile.Load(TemplateListFile.AutoSessionPath).Entries.Count);
+        message.Close();
+
+        var list = new TemplateListFile();   // a list past the limit is cut, with the same notice
+        foreach (var n in "cab") list.Entries.Add(new() { TemplatePath = _d.File(n + ".selreniatemplate") });
+        list.Save(_d.File("three.vutemplatelist"));
+        Drop(player, _d.File("three.vutemplatelist"));
+        Until(() => player.OwnedWindows.Count == 1);
+        Assert.Equal(["c", "a"], player.GetInspectTemplates().Select(t => t.Name));
         main.Close();
     }
 
@@ -152,9 +160,8 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         var (a, b) = (Rows(player)[0], Rows(player)[1]);
         Assert.False(Btn(a, "Start / Stop template").IsEnabled);   // no output yet
 
-        main.FindControl<CustomToggle>("ToggleWebPanel")!.IsChecked = true;
-        Until(() => main.IsAnyOutputActive());
-        player.OnOutputAvailabilityChanged();
+        var web = main.FindControl<CustomToggle>("ToggleWebPanel")!;
+        web.IsChecked = true;
         Click(Btn(a, "Start / Stop template"));
         Assert.True(player.HasActiveRow());
         Assert.False(Btn(a, "Start / Stop template").IsEnabled);   // locked while the fade runs
@@ -173,6 +180,9 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         Click(player.FindControl<Button>("BtnAllOut")!);
         Assert.False(player.HasActiveRow());
         Until(() => !preview.Children.OfType<Canvas>().Any());
+        Click(Btn(b, "Start / Stop template"));
+        web.IsChecked = false;   // no output left: nothing stays on air
+        Assert.False(player.HasActiveRow());
         main.Close();
     }
 

@@ -368,6 +368,8 @@ public partial class MultiTemplatePlayerWindow : Avalonia.Controls.Window
             {
                 // Entries with an empty or no longer existing path are skipped without notice.
                 if (string.IsNullOrEmpty(e.TemplatePath) || !File.Exists(e.TemplatePath)) continue;
+                // Past the limit the rest of the list is left out, with the notice a drop shows.
+                if (!CanLoadMoreTemplates()) { ShowActivationLimit(); break; }
                 var row = AddTemplateFromPath(e.TemplatePath);
                 if (row != null && e.DataSource != null)
                     _ = RestoreRowDataSourceAsync(row, e.DataSource, e.ExcelRow);
