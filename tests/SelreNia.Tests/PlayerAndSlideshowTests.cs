@@ -20,7 +20,12 @@ using SelreNia.Views;
 
 namespace SelreNia.Tests;
 
+/// <summary>Runs alone, after the parallel tests: these tests write the program's settings file.</summary>
+[CollectionDefinition("Program settings", DisableParallelization = true)]
+public sealed class ProgramSettingsCollection;
+
 /// <summary>The multi-template player, slideshow, basic scoreboard and modules windows, each opened from the main window.</summary>
+[Collection("Program settings")]
 public sealed class PlayerAndSlideshowTests : IDisposable
 {
     /// <summary>The update and licence checks of the main window go to a closed local port.</summary>
@@ -123,6 +128,9 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         return (main, OpenPlayer(main));
     }
 
+    const string Play = "Start / Stop template", ClockTip = "Start / Stop clock";
+    static TemplateListFile Session => TemplateListFile.Load(TemplateListFile.AutoSessionPath);
+    static IEnumerable<string> Names(MultiTemplatePlayerWindow p) => p.GetInspectTemplates().Select(t => t.Name);
     static Control[] Rows(Window player) => player.FindControl<StackPanel>("RowList")!.Children.ToArray();
     static string Text(MultiTemplatePlayerWindow p, int row, string name) =>
         ((TextBlockElement)p.GetInspectTemplates()[row].Elements.First(e => e.Name == name)).Text;
@@ -137,10 +145,10 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         Assert.Empty(Rows(player));
 
         Drop(player, Tpl("a"), Tpl("b"), Tpl("c"), _d.File("notes.txt"));
-        Assert.Equal(["a", "b"], player.GetInspectTemplates().Select(t => t.Name));
+        Assert.Equal(["a", "b"], Names(player));
         var message = Assert.Single(player.OwnedWindows);
         Assert.StartsWith("Without activation you can load up to 2 templates", ((TextBlock)message.Content!).Text);
-        Assert.Equal(2, TemplateListFile.Load(TemplateListFile.AutoSessionPath).Entries.Count);
+        Assert.Equal(2, Session.Entries.Count);
         message.Close();
 
         var list = new TemplateListFile();   // a list past the limit is cut, with the same notice
@@ -148,7 +156,7 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         list.Save(_d.File("three.vutemplatelist"));
         Drop(player, _d.File("three.vutemplatelist"));
         Until(() => player.OwnedWindows.Count == 1);
-        Assert.Equal(["c", "a"], player.GetInspectTemplates().Select(t => t.Name));
+        Assert.Equal(["c", "a"], Names(player));
         main.Close();
     }
 
@@ -158,29 +166,29 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         var (main, player) = Open();
         Drop(player, Tpl("a", 150), Tpl("b"));
         var (a, b) = (Rows(player)[0], Rows(player)[1]);
-        Assert.False(Btn(a, "Start / Stop template").IsEnabled);   // no output yet
+        Assert.False(Btn(a, Play).IsEnabled);   // no output yet
 
         var web = main.FindControl<CustomToggle>("ToggleWebPanel")!;
         web.IsChecked = true;
-        Click(Btn(a, "Start / Stop template"));
+        Click(Btn(a, Play));
         Assert.True(player.HasActiveRow());
-        Assert.False(Btn(a, "Start / Stop template").IsEnabled);   // locked while the fade runs
+        Assert.False(Btn(a, Play).IsEnabled);   // locked while the fade runs
         var preview = main.FindControl<Canvas>("PreviewCanvas")!;
         Assert.Single(preview.Children.OfType<Canvas>(), c => c.Children.Count > 0);
-        Until(() => Btn(a, "Start / Stop template").IsEnabled);
+        Until(() => Btn(a, Play).IsEnabled);
 
         var clock = (ClockElement)player.GetInspectTemplates()[0].Elements.First(e => e is ClockElement);
-        Click(Btn(a, "Start / Stop clock"));
+        Click(Btn(a, ClockTip));
         Assert.Equal("Running", clock.ClockRunState);
-        Click(Btn(a, "Start / Stop clock"));
+        Click(Btn(a, ClockTip));
         Assert.Equal("Stopped", clock.ClockRunState);
 
-        Click(Btn(b, "Start / Stop template"));
+        Click(Btn(b, Play));
         Assert.Equal(2, preview.Children.OfType<Canvas>().Count());
         Click(player.FindControl<Button>("BtnAllOut")!);
         Assert.False(player.HasActiveRow());
         Until(() => !preview.Children.OfType<Canvas>().Any());
-        Click(Btn(b, "Start / Stop template"));
+        Click(Btn(b, Play));
         web.IsChecked = false;   // no output left: nothing stays on air
         Assert.False(player.HasActiveRow());
         main.Close();
@@ -209,7 +217,7 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         var panel = Btn(row, "Next row").FindAncestorOfType<Border>()!;
         for (int i = 0; i < 3; i++) player.MouseWheel(At(panel, player), new Vector(0, -1));   // stops at the last row
         Assert.Equal(("Carol", "4 / 4"), (Text(player, 0, "Title"), Indicator(row)));
-        var saved = Assert.Single(TemplateListFile.Load(TemplateListFile.AutoSessionPath).Entries);
+        var saved = Assert.Single(Session.Entries);
         Assert.Equal(("Csv", 1), (saved.DataSource.Kind, saved.ExcelRow));   // stepping does not save the row
         main.Close();
     }
@@ -229,14 +237,14 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         player.MouseDown(At(handle, player), MouseButton.Left);
         player.MouseMove(At(Rows(player)[0], player, 40, 10));
         player.MouseUp(At(Rows(player)[0], player, 40, 10), MouseButton.Left);
-        Assert.Equal(["b", "a"], player.GetInspectTemplates().Select(t => t.Name));
-        Assert.EndsWith("b.selreniatemplate", TemplateListFile.Load(TemplateListFile.AutoSessionPath).Entries[0].TemplatePath);
+        Assert.Equal(["b", "a"], Names(player));
+        Assert.EndsWith("b.selreniatemplate", Session.Entries[0].TemplatePath);
 
         player.FindControl<CustomToggle>("ToggleViewMode")!.IsChecked = true;
         player.FindControl<CustomToggle>("ToggleCompactCards")!.IsChecked = true;
         var cards = player.FindControl<WrapPanel>("CardList")!;
         Assert.Equal((2, 0, true), (cards.Children.Count, Rows(player).Length, cards.IsVisible));
-        Assert.DoesNotContain(cards.GetLogicalDescendants().OfType<Button>(), b => ToolTip.GetTip(b) as string == "Start / Stop clock");
+        Assert.DoesNotContain(cards.GetLogicalDescendants().OfType<Button>(), b => ToolTip.GetTip(b) as string == ClockTip);
         player.FindControl<CustomToggle>("TogglePlayerPreview")!.IsChecked = false;
         Assert.False(player.FindControl<Border>("PlayerPreviewBox")!.IsVisible);
         var s = AppSettings.Load();
@@ -268,13 +276,13 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         Until(() => player.OwnedWindows.Count == 1 && player.OwnedWindows[0] != ask);
         Click(player.OwnedWindows[0].FindControl<Button>("BtnContinue")!);
         Until(() => player.OwnedWindows.Count == 0 && Indicator(Rows(player)[0]) == "3 / 3");
-        Assert.Equal(["a", "b"], player.GetInspectTemplates().Select(t => t.Name));
+        Assert.Equal(["a", "b"], Names(player));
         Assert.Equal("Bob", Text(player, 0, "Title"));
 
         // The session list loaded again as a list: its data source is saved back once restored.
         File.Copy(TemplateListFile.AutoSessionPath, _d.File("again.vutemplatelist"));
         Drop(player, _d.File("again.vutemplatelist"));
-        Until(() => Indicator(Rows(player)[0]) == "3 / 3" && TemplateListFile.Load(TemplateListFile.AutoSessionPath).Entries[0].DataSource != null);
+        Until(() => Indicator(Rows(player)[0]) == "3 / 3" && Session.Entries[0].DataSource != null);
         player.Close();
         Pump(20);
         player = OpenPlayer(main);
