@@ -19,7 +19,8 @@ public static class AppPaths
         try
         {
             string? exe = Environment.ProcessPath;
-            if (!string.IsNullOrEmpty(exe))
+            // Under "dotnet SelreNia.dll" the process is the dotnet host, whose folder is not the program's.
+            if (!string.IsNullOrEmpty(exe) && Path.GetFileNameWithoutExtension(exe) != "dotnet")
             {
                 string? dir = Path.GetDirectoryName(exe);
                 // GetDirectoryName can return null or empty for a root path, hence this second

@@ -336,6 +336,9 @@ namespace SelreNia.Views
         private void StartBlackMagic()
         {
             if (!CbBmDevice.IsEnabled) { RevertBlackMagicToggle("No Blackmagic device available.", silent: true); return; }
+            // Licensed output: the toggle is disabled without a licence, but the web control and the
+            // restore of saved outputs set it too.
+            if (!NorneTra.IsActivated) { RevertBlackMagicToggle("BlackMagic output needs an activated licence.", silent: true); return; }
 
             int devIdx = CbBmDevice.SelectedIndex;
             int modeIdx = CbBmMode.SelectedIndex;

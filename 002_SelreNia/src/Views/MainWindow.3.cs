@@ -126,6 +126,7 @@ public partial class MainWindow : Window
         if (dlg.Port is >= 1 and <= 65535 && dlg.Port.ToString() != TxtPort.Text?.Trim())
         {
             TxtPort.Text = dlg.Port.ToString();
+            persistSettings.Port = dlg.Port;
             // RestartWebServer is async void and is not awaited, so Save below runs before the
             // rebind finishes.
             RestartWebServer();

@@ -793,6 +793,8 @@ public partial class MainWindow
 
     private void StartCombined4K()
     {
+        // Licensed output, as StartBlackMagic: unchecking runs StopCombined4K.
+        if (!NorneTra.IsActivated) { ToggleComb4k.IsChecked = false; return; }
         _comb4kActive = true;
         // Make sure the offscreen fill canvas exists.
         EnsureBmFillCanvas();
