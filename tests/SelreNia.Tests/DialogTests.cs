@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -23,14 +22,6 @@ public class DialogTestsAlone;
 [Collection(nameof(DialogTests))]
 public class DialogTests
 {
-    /// <summary>The main window's update and licence checks go to a closed local port.</summary>
-    [ModuleInitializer]
-    internal static void ClosedServers()
-    {
-        foreach (var v in new[] { "SELRENIA_UPDATE_URL", "SELRENIA_LICENSE_URL" })
-            Environment.SetEnvironmentVariable(v, Environment.GetEnvironmentVariable(v) ?? "http://127.0.0.1:9");
-    }
-
     /// <summary>Shown, with its opening layout work done, as a user finds it.</summary>
     static void Open(Window w) { w.Show(); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
     static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

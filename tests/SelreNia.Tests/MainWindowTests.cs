@@ -32,7 +32,7 @@ public sealed class MainWindowTests : IDisposable
     static readonly HttpClient Http = new();
     static readonly int UpdatePort = FreePort();
 
-    /// <summary>Before MainWindow reads them: updates come from UpdateServer below, the licence server is a closed port.</summary>
+    /// <summary>Before MainWindow reads them (in every test class): updates come from UpdateServer below, the licence server is a closed port.</summary>
     [ModuleInitializer]
     internal static void PointChecksHere()
     {

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -28,14 +27,6 @@ public sealed class ProgramSettingsCollection;
 [Collection("Program settings")]
 public sealed class PlayerAndSlideshowTests : IDisposable
 {
-    /// <summary>The update and licence checks of the main window go to a closed local port.</summary>
-    [ModuleInitializer]
-    internal static void LocalServers()
-    {
-        Environment.SetEnvironmentVariable("SELRENIA_UPDATE_URL", "http://127.0.0.1:9");
-        Environment.SetEnvironmentVariable("SELRENIA_LICENSE_URL", "http://127.0.0.1:9/api/v1");
-    }
-
     static readonly string[] Kept = ["selrenia_settings.json", "selrenia_multiplayer.vutemplatelist", "slideshow_autosave.selreniashow"];
     readonly Dictionary<string, byte[]?> _kept = new();
     readonly TempDir _d = new();
