@@ -771,7 +771,10 @@ public partial class TemplateEditorWindow : Window
     }
 
     // SaveAs
-    private async void OnSaveAs(object? sender, RoutedEventArgs? e)
+    private async void OnSaveAs(object? sender, RoutedEventArgs? e) => await SaveAsAsync();
+
+    // Awaitable, so a load or a close waits for the picker and the write before going on.
+    private async Task SaveAsAsync()
     {
         _finishEditingAction?.Invoke();
         CommitPendingArrowMove();
@@ -871,15 +874,14 @@ public partial class TemplateEditorWindow : Window
 
         if (result == "save")
         {
-            OnSave(null, null);
-            // OnSave is async void and returns at its first await, so this delay is the only wait
-            // between starting the save and closing.
-            await Task.Delay(200);
+            // A save to the current path is done when OnSave returns; with no path it is a Save As,
+            // awaited like the one below.
+            if (string.IsNullOrEmpty(_currentFilePath)) await SaveAsAsync();
+            else OnSave(null, null);
         }
         else if (result == "saveas")
         {
-            OnSaveAs(null, null);
-            await Task.Delay(200);
+            await SaveAsAsync();
         }
 
         // Any result other than "cancel", including one that is neither save choice, reaches this

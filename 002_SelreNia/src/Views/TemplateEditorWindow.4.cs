@@ -94,11 +94,11 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
                 case "save":
                     // With no current path, Save falls back to Save As. The handler is called
                     // directly with a null sender and null args.
-                    if (_currentFilePath == null) OnSaveAs(null, null);
+                    if (_currentFilePath == null) await SaveAsAsync();
                     else { try { SaveTemplatePackage(_currentFilePath); _lastSavedFingerprint = StateFingerprint(); } catch (Exception ex) { Services.CrashGuard.Log("Template save failed", ex); } }
                     break;
                 case "saveas":
-                    OnSaveAs(null, null);
+                    await SaveAsAsync();
                     break;
                 case "discard":
                     break;

@@ -57,7 +57,7 @@ public partial class TemplateEditorWindow
         StrokeThickness = src.StrokeThickness
     };
 
-    private void OnGradientEditor(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnGradientEditor(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (_selectedModules.Count == 0) return;
         var module = _selectedModules[0];
@@ -77,7 +77,8 @@ public partial class TemplateEditorWindow
             foreach (var m in _selectedModules) RefreshModuleCanvas(m);
             RefreshCanvasZOrder();
         });
-        editor.ShowDialog(this);
+        // Awaited, so the undo snapshot holds the committed (or taken back) brush.
+        await editor.ShowDialog(this);
         SaveState("OnGradientEditor");
     }
 
@@ -136,7 +137,7 @@ public partial class TemplateEditorWindow
         });
     }
 
-    private void OnStrokeGradientEditor(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnStrokeGradientEditor(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (_selectedModules.Count == 0) return;
         var module = _selectedModules[0];
@@ -158,7 +159,8 @@ public partial class TemplateEditorWindow
             foreach (var m in _selectedModules) RefreshModuleCanvas(m);
             RefreshCanvasZOrder();
         });
-        editor.ShowDialog(this);
+        // Awaited, so the undo snapshot holds the committed (or taken back) brush.
+        await editor.ShowDialog(this);
         SaveState("OnStrokeGradientEditor");
     }
 
