@@ -170,6 +170,118 @@ public sealed class TemplateEditorTests : IDisposable
         Assert.Equal(2, Canvas(ed).Children.OfType<Avalonia.Controls.Shapes.Rectangle>().Count(r => r.StrokeDashArray != null && r.Tag == null) );
     }
 
+    [AvaloniaFact]
+    public void Edit_CopyPasteCtrlDragDuplicateDelete_UndoRedo()
+    {
+        var ed = Ed();
+        var r = Rect(ed);
+        Drag(ed, new(150, 150), new(151, 151)); // select it
+        Click(ed, "Copy");
+        Click(ed, "BtnPaste");
+        Assert.Equal(2, Modules(ed).Count);
+        Drag(ed, new(5, 5), new(6, 6)); // nothing selected: a Ctrl press would deselect
+        Drag(ed, new(150, 150), new(450, 150), RawInputModifiers.Control); // Ctrl+drag leaves a copy behind
+        Assert.Equal(3, Modules(ed).Count);
+        Assert.Contains(Modules(ed), m => m.Bounds.X >= 350);
+        Key(ed, Avalonia.Input.Key.Delete);
+        Assert.Equal(2, Modules(ed).Count);
+        Click(ed, "BtnUndo");
+        Assert.Equal(3, Modules(ed).Count);
+        Click(ed, "BtnRedo");
+        Assert.Equal(2, Modules(ed).Count);
+    }
+
+    [AvaloniaFact]
+    public void Groups_AddDuplicateRemoveCollapseHideLockAndRename()
+    {
+        var ed = Ed();
+        Rect(ed);
+        Click(ed, "+ Group");
+        Assert.Equal(["Group2", "Group1"], Groups(ed).Select(g => g.Name));
+        Press(ed, Row(ed, "Group1")); // select it
+        Click(ed, "Duplicate");
+        Assert.Equal(3, Groups(ed).Count);
+        Assert.Equal(2, Modules(ed).Count);
+        Click(ed, "Remove");
+        Assert.Equal(2, Groups(ed).Count);
+        Click(ed, "Collapse");
+        Assert.All(Groups(ed), g => Assert.False(g.IsExpanded));
+
+        var row = Row(ed, "Group1");
+        var buttons = row.GetLogicalDescendants().OfType<Button>().ToList(); // expand, visible, lock
+        Click(buttons[1]); Click(Row(ed, "Group1").GetLogicalDescendants().OfType<Button>().ElementAt(2));
+        var g1 = Groups(ed).Single(g => g.Name == "Group1");
+        Assert.Equal((false, true), (g1.IsVisible, g1.IsLocked));
+        Assert.False(g1.Modules[0].CanvasElement!.IsVisible);
+
+        Press(ed, Row(ed, "Group1"));
+        Press(ed, Row(ed, "Group1")); // double-click: rename
+        var box = ed.FindControl<StackPanel>("GroupList")!.GetLogicalDescendants().OfType<TextBox>().Single();
+        box.Text = "Lower third";
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Return });
+        Assert.Equal("Lower third", g1.Name);
+
+    }
+
+    [AvaloniaFact]
+    public void Style_GradientEditsAreUndone_AndCornerSkewRotationShadowApply()
+    {
+        var ed = Ed();
+        var r = Rect(ed);
+        Drag(ed, new(150, 150), new(151, 151));
+        Click(ed, "BtnGradient");
+        var grad = (GradientEditorWindow)Owned(ed);
+        grad.RbRadial.IsChecked = true;
+        Click(grad.RbRadial);
+        Click(grad.BtnOk);
+        Until(() => ed.OwnedWindows.Count == 0);
+        Pump(50);
+        Assert.Equal("RadialGradient", r.Fill.Type);
+        Click(ed, "BtnUndo");
+        Assert.Equal("Solid", Modules(ed)[0].Fill.Type);
+        Click(ed, "BtnRedo"); // the snapshot after the edit (it was taken before the dialog closed)
+        Assert.Equal("RadialGradient", Modules(ed)[0].Fill.Type);
+
+        r = Modules(ed)[0];
+        Drag(ed, new(150, 150), new(151, 151));
+        ed.FindControl<NumericUpDown>("NudCornerRadiusTL")!.Value = 12;
+        ed.FindControl<NumericUpDown>("NudSkewX")!.Value = 10;
+        ed.FindControl<NumericUpDown>("NudRotation")!.Value = 30;
+        ed.FindControl<NumericUpDown>("NudShadowBlur")!.Value = 8;
+        Until(() => r.CornerRadiusTopLeft == 12);
+        Assert.Equal((10, 30, 8), (r.SkewX, r.Rotation, r.ShadowBlurRadius));
+    }
+
+    [AvaloniaFact]
+    public void Text_ToolbarInlineEditAndTextBox_AndStaggerIsRefusedUnlicensed()
+    {
+        var ed = Ed();
+        Click(ed, "BtnText");
+        Drag(ed, new(100, 100), new(500, 200));
+        var t = Modules(ed).Single();
+        ed.MouseDown(At(ed, new(120, 120)), MouseButton.Left); ed.MouseUp(At(ed, new(120, 120)), MouseButton.Left);
+        ed.MouseDown(At(ed, new(120, 120)), MouseButton.Left); ed.MouseUp(At(ed, new(120, 120)), MouseButton.Left);
+        var box = Canvas(ed).Children.OfType<TextBox>().Single();
+        box.Text = "Breaking news";
+        ed.MouseDown(At(ed, new(900, 900)), MouseButton.Left); ed.MouseUp(At(ed, new(900, 900)), MouseButton.Left);
+        Assert.Equal("Breaking news", t.Text);
+
+        Drag(ed, new(120, 120), new(121, 121));
+        Click(ed, "BtnBold");
+        ed.FindControl<NumericUpDown>("NudFontSize")!.Value = 80;
+        Until(() => t.FontSize == 80);
+        Assert.Equal("Bold", t.FontWeight);
+        Click(ed, "BtnTextBoxSettings");
+        Assert.IsType<TextBoxSettingsWindow>(Owned(ed));
+
+        Click(ed, "BtnText");
+        Drag(ed, new(100, 400), new(500, 500));
+        Drag(ed, new(50, 50), new(700, 700)); // both
+        Click(ed, "BtnAnimation");
+        var anim = (AnimationSettingsDialog)Owned(ed);
+        Assert.False(anim.NudDelayDiffIn.IsEnabled); // the stagger is for activated copies only
+    }
+
     static TemplateEditorWindow Ed(List<TemplateEditorWindow> list)
     {
         Picks.Install();
@@ -190,6 +302,14 @@ public sealed class TemplateEditorTests : IDisposable
         Click(ed, "BtnRectangle");
         Drag(ed, new(x, x), new(x + 100, x + 100));
         return Modules(ed).MinBy(m => Math.Abs(m.Bounds.X - x) + Math.Abs(m.Bounds.Y - x))!;
+    }
+    static Border Row(TemplateEditorWindow ed, string name) =>
+        ed.FindControl<StackPanel>("GroupList")!.Children.OfType<Border>().Single(b => b.Tag is GroupItem g && g.Name == name);
+    static void Press(Window w, Control c)
+    {
+        Pump(20); // laid out
+        var at = c.TranslatePoint(new(150, 8), w)!.Value;
+        w.MouseDown(at, MouseButton.Left); w.MouseUp(at, MouseButton.Left);
     }
     static List<GroupItem> Groups(TemplateEditorWindow ed) => F<System.Collections.ObjectModel.ObservableCollection<GroupItem>>(ed, "_groups").ToList();
     static List<ModuleItem> Modules(TemplateEditorWindow ed) => Groups(ed).SelectMany(g => g.Modules).ToList();
