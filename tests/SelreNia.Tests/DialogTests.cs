@@ -50,7 +50,7 @@ public class DialogTests
         File.WriteAllText(path, "{\"canvas\":{\"width\":1280,\"height\":720},\"groups\":[{\"name\":\"G\",\"elements\":[" + elements + "]}]}");
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
-        new AppSettings { XmlFilePath = path, Port = ((IPEndPoint)port.LocalEndpoint).Port }.Save();
+        new AppSettings { XmlFilePath = path, AdapterIp = "127.0.0.1", Port = ((IPEndPoint)port.LocalEndpoint).Port }.Save();
         port.Stop();
         var main = new MainWindow();
         main.Show();
