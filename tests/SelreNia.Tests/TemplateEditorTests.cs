@@ -5,10 +5,12 @@ using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SelreNia.Models;
 using SelreNia.Services;
 using SelreNia.Views;
@@ -280,6 +282,48 @@ public sealed class TemplateEditorTests : IDisposable
         Click(ed, "BtnAnimation");
         var anim = (AnimationSettingsDialog)Owned(ed);
         Assert.False(anim.NudDelayDiffIn.IsEnabled); // the stagger is for activated copies only
+    }
+
+
+    [AvaloniaFact]
+    public void Groups_ReorderByDrag_DropsBeforeTheRowUnderThePointer()
+    {
+        var ed = Ed();
+        for (var i = 0; i < 7; i++) Click(ed, "+ Group"); // Group8 at the top … Group1 last
+        Pump(20);
+        var from = Row(ed, "Group8").TranslatePoint(new(150, 8), ed)!.Value;
+        var to = Row(ed, "Group1").TranslatePoint(new(150, 22), ed)!.Value; // low in the last row: rows have margins
+        ed.MouseDown(from, MouseButton.Left);
+        for (var i = 1; i <= 4; i++) ed.MouseMove(from + (to - from) * (i / 4.0), RawInputModifiers.LeftMouseButton);
+        ed.MouseUp(to, MouseButton.Left);
+        Assert.Equal(["Group7", "Group6", "Group5", "Group4", "Group3", "Group2", "Group8", "Group1"], Groups(ed).Select(g => g.Name));
+    }
+
+    [AvaloniaFact]
+    public void Image_LoadByDoubleClickPicker_AlignCenter_AndAFileDroppedOnIt()
+    {
+        var ed = Ed();
+        string a = _dir.File("a.png"), b = _dir.File("b.PNG");
+        File.WriteAllBytes(a, TempDir.Png);
+        File.WriteAllBytes(b, TempDir.Png);
+        Click(ed, "BtnImage");
+        Drag(ed, new(100, 100), new(500, 400));
+        var img = Modules(ed).Single();
+        Picks.Next.Enqueue(Task.FromResult<string?>(a));
+        for (var i = 0; i < 2; i++) { ed.MouseDown(At(ed, new(200, 200)), MouseButton.Left); ed.MouseUp(At(ed, new(200, 200)), MouseButton.Left); }
+        Until(() => img.ImagePath == a && img.ImageBitmap != null);
+        Assert.Equal(new Size(1, 1), img.Bounds.Size); // Fit: the frame shrinks to the image, never past its own size
+
+        Click(ed, "BtnImageAlignCenter");
+        var shown = img.CanvasElement!.GetVisualDescendants().OfType<Image>().Single();
+        Assert.Equal(("Center", Avalonia.Layout.HorizontalAlignment.Center), (img.ImageAlign, shown.HorizontalAlignment));
+
+        var file = ed.StorageProvider.TryGetFileFromPathAsync(new Uri(b)).GetAwaiter().GetResult()!;
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(file));
+        foreach (var type in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            ed.DragDrop(At(ed, img.Bounds.Center), type, data, DragDropEffects.Copy);
+        Until(() => img.ImagePath == b);
     }
 
     static TemplateEditorWindow Ed(List<TemplateEditorWindow> list)

@@ -59,7 +59,7 @@ public partial class TemplateEditorWindow : Window
                 }
                 childIndex++;
             }
-            runningY += child.Bounds.Height;
+            runningY += child.Bounds.Height + child.Margin.Top + child.Margin.Bottom; // rows keep a 1 px margin above and below
         }
         // After last child: if insertion point equals groups.Count, it's the end
         _dragInsertIndex = _groups.Count;

@@ -510,7 +510,7 @@ public partial class TemplateEditorWindow : Window
                 break;
             }
 
-            currentY += height;
+            currentY += height + child.Margin.Top + child.Margin.Bottom;
         }
 
         // If no index found, it's at the end of all elements
