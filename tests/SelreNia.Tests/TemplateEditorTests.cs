@@ -284,7 +284,6 @@ public sealed class TemplateEditorTests : IDisposable
         Assert.False(anim.NudDelayDiffIn.IsEnabled); // the stagger is for activated copies only
     }
 
-
     [AvaloniaFact]
     public void Groups_ReorderByDrag_DropsBeforeTheRowUnderThePointer()
     {
