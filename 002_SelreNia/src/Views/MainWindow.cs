@@ -611,6 +611,8 @@ namespace SelreNia.Views
         /// </summary>
         private AppSettings GatherSettings()
         {
+            // Values other windows own are carried over from the saved file, read once.
+            var saved = AppSettings.Load();
             var s = new AppSettings
             {
                 XmlFilePath = _xmlFilePath,
@@ -644,16 +646,16 @@ namespace SelreNia.Views
                 ControlEnabled = _webServer.ControlEnabled,
                 SlideshowFadeInMs = SlideshowKeyFadeInDurationMs,
                 SlideshowFadeOutMs = SlideshowKeyFadeOutDurationMs,
-                AnimAutoSaveOnModuleChange = AppSettings.Load().AnimAutoSaveOnModuleChange,
-                MultiPlayerPreviewVisible = AppSettings.Load().MultiPlayerPreviewVisible,
-                ActivationPromptShown = AppSettings.Load().ActivationPromptShown,
-                BasicScoreboard = AppSettings.Load().BasicScoreboard,
-                RemoteTemplatesShowClockValues = AppSettings.Load().RemoteTemplatesShowClockValues,
-                RemoteTemplatesEnabled = AppSettings.Load().RemoteTemplatesEnabled,
-                MultiPlayerGridView = AppSettings.Load().MultiPlayerGridView,
-                MultiPlayerGridCompact = AppSettings.Load().MultiPlayerGridCompact,
-                AnimDialogWidth = AppSettings.Load().AnimDialogWidth,
-                AnimPreviewExpanded = AppSettings.Load().AnimPreviewExpanded,
+                AnimAutoSaveOnModuleChange = saved.AnimAutoSaveOnModuleChange,
+                MultiPlayerPreviewVisible = saved.MultiPlayerPreviewVisible,
+                ActivationPromptShown = saved.ActivationPromptShown,
+                BasicScoreboard = saved.BasicScoreboard,
+                RemoteTemplatesShowClockValues = saved.RemoteTemplatesShowClockValues,
+                RemoteTemplatesEnabled = saved.RemoteTemplatesEnabled,
+                MultiPlayerGridView = saved.MultiPlayerGridView,
+                MultiPlayerGridCompact = saved.MultiPlayerGridCompact,
+                AnimDialogWidth = saved.AnimDialogWidth,
+                AnimPreviewExpanded = saved.AnimPreviewExpanded,
             };
             // Adapter IP mentése indexből
             int adapterIdx = CbAdapter.SelectedIndex;
