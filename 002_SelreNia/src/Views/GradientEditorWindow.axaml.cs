@@ -37,13 +37,13 @@ public partial class GradientEditorWindow : Window
         // Cancel and the title-bar close both end here: edits already shown are taken back.
         Closing += (_, _) =>
         {
-            if (!_committed && _changed) _onChanged?.Invoke(CopyOf(_initial));
+            if (!_committed && _changed) _onChanged?.Invoke(TemplateEditorWindow.CloneBrushData(_initial));
         };
     }
 
     public void Initialize(BrushData initial, Action<BrushData> onChanged, Action onCommit)
     {
-        _initial = CopyOf(initial);
+        _initial = TemplateEditorWindow.CloneBrushData(initial);
         _onChanged = onChanged;
         _onCommit = onCommit;
 
@@ -256,14 +256,4 @@ public partial class GradientEditorWindow : Window
 
     private static string FormatPoint(NumericUpDown x, NumericUpDown y) =>
         string.Format(CultureInfo.InvariantCulture, "{0},{1}", (double)(x.Value ?? 0), (double)(y.Value ?? 0));
-
-    private static BrushData CopyOf(BrushData b) => new()
-    {
-        Type = b.Type,
-        Color = b.Color,
-        StartPoint = b.StartPoint,
-        EndPoint = b.EndPoint,
-        Stops = b.Stops?.Select(s => new GradientStopData { Color = s.Color, Position = s.Position }).ToList(),
-        StrokeThickness = b.StrokeThickness
-    };
 }

@@ -47,7 +47,7 @@ public partial class TemplateEditorWindow
     /// This is a deep copy: the stop list is rebuilt, so modules never share one BrushData or stop
     /// list. A later edit to one module's brush leaves the others unchanged.
     /// </summary>
-    private static BrushData CloneBrushData(BrushData src) => new()
+    internal static BrushData CloneBrushData(BrushData src) => new()
     {
         Type = src.Type,
         Color = src.Color,
