@@ -324,21 +324,11 @@ public partial class TemplateEditorWindow : Window
     {
         if (chart.Type != ModuleType.Chart) return false;
         var cfg = ChartSourceConfig(chart);
-        var (probeOk, stamp) = await DataSourceReader.ProbeAsync(cfg);
-        if (!probeOk) return false;
-        _chartSourceStamps.TryGetValue(chart, out var prevStamp);
-        // With onlyIfChanged, a null stamp never counts as unchanged, so the source is always
-        // read.
-        if (onlyIfChanged && stamp != null && stamp == prevStamp) return false;
         try
         {
-            var (rows, cols, cells, stampNow) = await DataSourceReader.ReadAsync(cfg, onlyIfChanged);
-            // The source can change between probe and read, so the stamp returned by the read is
-            // compared again.
-            if (onlyIfChanged && stampNow == prevStamp) return false;
-            // The stamp is stored before the rows are built, so a source that yields no rows is
-            // not read again until its stamp changes.
-            _chartSourceStamps[chart] = stampNow;
+            var read = await ReadSourceIfChangedAsync(cfg, _chartSourceStamps, chart, onlyIfChanged);
+            if (read is null) return false;
+            var (rows, cols, cells) = read.Value;
             var (names, rows2) = ChartDataReader.Build(rows, cols, cells, cfg.FirstRowIsHeader);
             if (rows2.Count == 0) return false;
             chart.ChartSeriesData = ChartSpec.ToTextList(rows2);
@@ -352,5 +342,28 @@ public partial class TemplateEditorWindow : Window
             return true;
         }
         catch { return false; }
+    }
+
+    /// <summary>
+    /// Probes and reads a module's data source; null when the probe fails or, with onlyIfChanged,
+    /// when its stamp is the one last read.
+    /// </summary>
+    private static async Task<(int Rows, int Cols, Dictionary<(int Row, int Col), string> Cells)?> ReadSourceIfChangedAsync(
+        DataSourceConfig cfg, Dictionary<ModuleItem, string> stamps, ModuleItem module, bool onlyIfChanged)
+    {
+        var (probeOk, stamp) = await DataSourceReader.ProbeAsync(cfg);
+        if (!probeOk) return null;
+        stamps.TryGetValue(module, out var prevStamp);
+        // With onlyIfChanged, a null stamp never counts as unchanged, so the source is always
+        // read.
+        if (onlyIfChanged && stamp != null && stamp == prevStamp) return null;
+        var (rows, cols, cells, stampNow) = await DataSourceReader.ReadAsync(cfg, onlyIfChanged);
+        // The source can change between probe and read, so the stamp returned by the read is
+        // compared again.
+        if (onlyIfChanged && stampNow == prevStamp) return null;
+        // The stamp is stored before the rows are built, so a source that yields no rows is not
+        // read again until its stamp changes.
+        stamps[module] = stampNow;
+        return (rows, cols, cells);
     }
 }

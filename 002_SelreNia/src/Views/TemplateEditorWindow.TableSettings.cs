@@ -165,15 +165,11 @@ public partial class TemplateEditorWindow
     {
         if (!CanReloadTableData(a)) return false;
         var cfg = TableSourceConfig(a);
-        var (probeOk, stamp) = await DataSourceReader.ProbeAsync(cfg);
-        if (!probeOk) return false;
-        _tableSourceStamps.TryGetValue(a, out var prevStamp);
-        if (onlyIfChanged && stamp != null && stamp == prevStamp) return false;
         try
         {
-            var (rows, cols, cells, stampNow) = await DataSourceReader.ReadAsync(cfg, onlyIfChanged);
-            if (onlyIfChanged && stampNow == prevStamp) return false;
-            _tableSourceStamps[a] = stampNow;
+            var read = await ReadSourceIfChangedAsync(cfg, _tableSourceStamps, a, onlyIfChanged);
+            if (read is null) return false;
+            var (rows, cols, cells) = read.Value;
             // The same steps as the settings dialog's reload: drop the heading line, then sort.
             if (a.TableHeaderRow) (rows, cells) = TableSettingsWindow.StripHeaderRow(rows, cells);
             if (rows <= 0 || cols <= 0) return false;
