@@ -315,13 +315,19 @@ public class DialogTests
         File.WriteAllText(csv, "Name,Score\nBob,3\nAnn,10\n");
         var m = new ModuleItem { Type = ModuleType.Table, TableSourceKind = "Csv", TableSourceLocation = $"\"{csv}\"", TableRows = 2, TableColumns = 2, TableColumnSpacing = 0, TableRowSpacing = 0, TableAutoOrder = false };
         Dictionary<(int, int), string>? applied = null, reloaded = null;
+        (string Location, int Rows, List<double> Widths)? ok = null;
         var live = new List<string>();
-        var w = new TableSettingsWindow();
-        w.Initialize(m, (_, _, _, _, _, _, _, _, _, _, c) => applied = c, (_, _, _, c) => reloaded = c, (_, _, _, _) => live.Add("select"),
-            _ => { }, c => live.Add("bg " + c), (_, _, _) => { }, f => live.Add("font " + f),
-            (col, type, _, _) => live.Add($"anim {col} {type}"), (c, r) => live.Add($"spacing {c} {r}"),
-            ws => live.Add("widths " + string.Join(";", ws)), _ => { }, (_, _) => { });
-        w.Show();
+        TableSettingsWindow OpenTable(ModuleItem item)
+        {
+            var t = new TableSettingsWindow();
+            t.Initialize(item, (s, r, _, ws, _, _, _, _, _, _, c) => (applied, ok) = (c, (s.Location, r, ws)), (_, _, _, c) => reloaded = c, (_, _, _, _) => live.Add("select"),
+                _ => { }, c => live.Add("bg " + c), (_, _, _) => { }, f => live.Add("font " + f),
+                (col, type, _, _) => live.Add($"anim {col} {type}"), (c, r) => live.Add($"spacing {c} {r}"),
+                ws => live.Add("widths " + string.Join(";", ws)), _ => { }, (_, _) => { });
+            t.Show();
+            return t;
+        }
+        var w = OpenTable(m);
         await Until(() => w.TxtInfo.Text == "Rows: 2   Columns: 2");
         // Unlicensed: no preview window and no row/column selection.
         Assert.False(w.BtnApply.IsEnabled || w.BtnPreview.IsEnabled || w.CmbSelectRow.IsEnabled);
@@ -350,6 +356,21 @@ public class DialogTests
         // Closing without OK takes the live spacing, font size and widths back.
         Click(w.BtnCancel);
         Assert.Equal(["spacing 0 0", "font 24", "widths 50;50"], live.Skip(5));
+
+        // An empty table: a source picked, then the widths' own Apply, then OK still passes the source on.
+        ok = null;
+        w = OpenTable(new ModuleItem { Type = ModuleType.Table });
+        Click(w.BtnBrowse);
+        var ds = Owned<DataSourceWindow>(w);
+        ds.CmbKind.SelectedIndex = 1;
+        ds.TxtLocation.Text = csv;
+        Click(ds.BtnOk);
+        await Until(() => w.TxtInfo.Text == "Rows: 2   Columns: 2");
+        w.ColumnsPanel.Children.OfType<Grid>().First().Children.OfType<NumericUpDown>().Single().Value = 60;
+        Click(w.BtnWidthsApply);
+        Click(w.BtnOk);
+        Assert.Equal((csv, 2, "60;40"), (ok!.Value.Location, ok.Value.Rows, string.Join(";", ok.Value.Widths)));
+        Assert.Equal("Bob", applied![(2, 1)]);
     }
 
     [AvaloniaFact]

@@ -1128,22 +1128,23 @@ public partial class TableSettingsWindow : Window
     private string SettingsFingerprint()
     {
         var inv = CultureInfo.InvariantCulture;
-        string widths = string.Join(",",
-            _widthInputs.Select(n => ((double)(n.Value ?? 0)).ToString("0.###", inv)));
-
         return string.Join("|",
             _source.Kind,
             _source.Location,
             _rows.ToString(inv),
             _cols.ToString(inv),
-            widths,
             ((double)(NudColSpacing.Value ?? 0)).ToString("0.###", inv),
             ((double)(NudRowSpacing.Value ?? 0)).ToString("0.###", inv),
             ((int)(NudFontSize.Value ?? 24)).ToString(inv),
             CbAutoOrder.IsChecked == true ? "1" : "0",
             CbHeaderRow.IsChecked == true ? "1" : "0",
-            CbReloadRows.IsChecked == true ? "1" : "0");
+            CbReloadRows.IsChecked == true ? "1" : "0",
+            WidthsFingerprint());
     }
+
+    // Last in the fingerprint, so the widths' own Apply can commit them alone.
+    private string WidthsFingerprint() => string.Join(",",
+        _widthInputs.Select(n => ((double)(n.Value ?? 0)).ToString("0.###", CultureInfo.InvariantCulture)));
 
     private void CommitFingerprint()
     {
@@ -1169,9 +1170,11 @@ public partial class TableSettingsWindow : Window
 
         _onWidthsApply?.Invoke(widths);
 
-        // Closing the window without OK now restores these widths, not older ones
+        // Closing the window without OK now restores these widths, not older ones. A source or
+        // other setting still pending stays pending for OK/Apply.
         _committedWidths = new List<double>(widths);
-        CommitFingerprint();
+        _committedFingerprint = _committedFingerprint[..(_committedFingerprint.LastIndexOf('|') + 1)] + WidthsFingerprint();
+        UpdateApplyState();
     }
 
     private void OnOk(object sender, RoutedEventArgs e)
