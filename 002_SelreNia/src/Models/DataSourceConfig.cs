@@ -85,7 +85,7 @@ public class DataSourceConfig
     public bool RefreshPaused { get; set; }
 
     /// <summary>True while an auto-refresh for these <see cref="AutoRefresh"/> settings is actually driving this module.</summary>
-    public bool IsAutoRefreshActive => AutoRefresh;
+    public bool IsAutoRefreshActive => AutoRefresh && !RefreshPaused;
 
     /// <summary>True when this source is fetched remotely (an <see cref="DataSourceKind.Id"/> or
     /// <see cref="DataSourceKind.Href"/> source) rather than read from local disk.</summary>
