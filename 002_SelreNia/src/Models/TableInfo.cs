@@ -24,12 +24,12 @@ namespace SelreNia.Models
         public double RowSpacing { get; set; } = 0;
 
         // Внешний вид ячейки
-        public int FontSize { set => FontSizePixels = value; }
+        public int FontSize { get => FontSizePixels; set => FontSizePixels = value; }
         private int FontSizePixels = 24;
         public bool HeaderRow { get; set; } = true;
-        public string GridColor { set => GridColorHex = value; }
+        public string GridColor { get => GridColorHex; set => GridColorHex = value; }
         private string GridColorHex = "#FFFFFFFF";
-        public string BackgroundColor { set => BackgroundColorHex = value; }
+        public string BackgroundColor { get => BackgroundColorHex; set => BackgroundColorHex = value; }
         private string BackgroundColorHex = "#FF0048D8";
 
         // Цветовая сетка: если строка/колонка задана, её ячейки рисуются этим цветом (строка важнее колонки)
