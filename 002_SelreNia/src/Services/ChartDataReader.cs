@@ -68,7 +68,7 @@ public static class ChartDataReader
         foreach (var c in GroupSeparators) t = t.Replace(c.ToString(), "");
 
         // Invariant culture makes the result independent of the user's locale settings.
-        if (double.TryParse(t, NumberStyles.Any,
+        if (double.TryParse(t, NumberStyles.Any & ~NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture, out double value))
             return value;
 
@@ -78,6 +78,10 @@ public static class ChartDataReader
             double.TryParse(t.Replace(',', '.'), NumberStyles.Any,
                 CultureInfo.InvariantCulture, out double swapped))
             return swapped;
+
+        // Thousands commas, as in "1,234.5" or "1,234,567", are read last.
+        if (double.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out double grouped))
+            return grouped;
 
         // Unparseable text becomes null, like a missing cell, so it breaks the line instead of
         // plotting as zero.
