@@ -1852,18 +1852,15 @@ namespace SelreNia.Services
                 }
             };
 
-            // The timer starts on the first attach only; later reattachments of a reused clock do
-            // not start another. The text is also refreshed there, so the first frame is current
-            // rather than from build time.
-            bool firstAttach = true;
+            // The timer runs while the clock is attached: it starts on attach and stops on
+            // detach, so a reused clock restarts it when reattached. The text is also refreshed
+            // on attach, so the first frame is current rather than from build time.
             outer.AttachedToVisualTree += (_, _) =>
             {
-                if (!firstAttach)
-                    return;
                 tb.Text = ClockTextFormatter.FormatClockElementLive(clock);
-                firstAttach = false;
                 timer.Start();
             };
+            outer.DetachedFromVisualTree += (_, _) => timer.Stop();
             return outer;
         }
 
