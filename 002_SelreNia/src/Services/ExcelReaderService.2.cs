@@ -278,14 +278,22 @@ public class ExcelReaderService : IDisposable
             if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "si")
             {
                 // All t elements inside one si are joined, so rich-text runs come back as a single
-                // string.
+                // string. Phonetic reading blocks (rPh) are skipped.
                 using var sub = reader.ReadSubtree();
                 var sb = new StringBuilder();
-                while (sub.Read())
+                while (!sub.EOF)
                 {
                     if (sub.NodeType == XmlNodeType.Element && sub.LocalName == "t")
                     {
                         sb.Append(sub.ReadElementContentAsString());
+                    }
+                    else if (sub.NodeType == XmlNodeType.Element && sub.LocalName == "rPh")
+                    {
+                        sub.Skip();
+                    }
+                    else
+                    {
+                        sub.Read();
                     }
                 }
                 // Added even when empty, so list positions keep matching the indexes used by t="s"
