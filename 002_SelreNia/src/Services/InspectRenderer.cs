@@ -79,12 +79,32 @@ public static class InspectRenderer
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Writes any remaining character below 0x20 as a \uXXXX escape.
+    /// </summary>
+    internal static string EscapeControlChars(string s)
+    {
+        var sb = new StringBuilder(s.Length);
+        foreach (var ch in s)
+        {
+            if (ch < 0x20)
+            {
+                sb.Append("\\u").Append(((int)ch).ToString("x4", CultureInfo.InvariantCulture));
+            }
+            else
+            {
+                sb.Append(ch);
+            }
+        }
+        return sb.ToString();
+    }
+
     public static string ToJson(IReadOnlyList<InspectTemplate> list)
     {
         // Backslash is escaped first so the backslashes added for quotes and newlines are not
         // doubled. Carriage returns are dropped, so CRLF ends up as \n.
         static string J(string? s) =>
-            "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "") + "\"";
+            "\"" + EscapeControlChars((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "")) + "\"";
 
         var sb = new StringBuilder(1024);
         sb.Append("{\n  \"templates\": [\n");
