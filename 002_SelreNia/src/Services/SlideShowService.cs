@@ -84,6 +84,7 @@ public class SlideShowService : IDisposable
             while (!ct.IsCancellationRequested)
             {
                 _currentIndex = 0;
+                bool anyShown = false;
                 while (_currentIndex < _items.Count)
                 {
                     // Returning here skips the "Finished" post, but the finally still disposes the
@@ -134,6 +135,7 @@ public class SlideShowService : IDisposable
                         // The bitmap just posted stays referenced, so it is not disposed while on
                         // screen.
                         newBmp = bmp;
+                        anyShown = true;
 
                         var durMs = (int )item.Duration.TotalMilliseconds;
                         // Durations under 100 ms, including zero and negative ones, fall back to
@@ -148,7 +150,7 @@ public class SlideShowService : IDisposable
                     finally
                     {
                         // This runs on both the shown and the skipped paths.
-                        _currentIndex++;
+                        if (!ct.IsCancellationRequested) _currentIndex++;
                     }
                 }
 
@@ -162,11 +164,14 @@ public class SlideShowService : IDisposable
                 }
                 // An empty refreshed list ends playback even when looping.
                 if (!_loop || ct.IsCancellationRequested || _items.Count == 0) break;
+                // A pass that showed nothing waits the fallback slide duration before the next one.
+                if (!anyShown) await Task.Delay(1000, ct);
             }
 
             // IsPlaying and the events are updated on the UI thread.
             Dispatcher.UIThread.Post(() =>
             {
+                if (ct.IsCancellationRequested) return;
                 IsPlaying = false;
                 StatusChanged?.Invoke("Finished");
                 PlaybackEnded?.Invoke();
