@@ -420,6 +420,7 @@ public partial class MainWindow : Window
             double total = anim.Duration + anim.Delay;
             if (total > maxOutMs) maxOutMs = total;
         }
+        maxOutMs = Math.Max(maxOutMs, TitleAnimationDurationMs(goingIn: false));
 
         _titleAnimEndUtc = maxOutMs > 0 ? DateTime.UtcNow.AddMilliseconds(maxOutMs + 50) : DateTime.MinValue;
 
