@@ -226,6 +226,7 @@ public partial class OutputWindow : Window
         catch { }
         // The slide ends hidden and removed whether or not the animation completed.
         current.Opacity = 0;
-        ClearSlide();
+        if (_slideImage == current) ClearSlide();
+        else OutputCanvas.Children.Remove(current);
     }
 }
