@@ -161,15 +161,14 @@ public partial class SlideShowSettingsWindow : Window
             return;
         }
         // Find which row we're over
-        var pos = e.GetPosition(SlideList);
         // Stays -1 when the release is outside every row, and then no move happens.
         int targetIdx = -1;
         for (int i = 0; i < SlideList.Items.Count; i++)
         {
             if (SlideList.ContainerFromIndex(i) is ListBoxItem container)
             {
-                var bounds = container.Bounds;
-                if (pos.Y >= bounds.Y && pos.Y < bounds.Y + bounds.Height)
+                var local = e.GetPosition(container);
+                if (local.Y >= 0 && local.Y < container.Bounds.Height)
                 {
                     targetIdx = i;
                     break;
