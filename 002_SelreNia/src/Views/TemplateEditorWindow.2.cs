@@ -308,6 +308,7 @@ public partial class TemplateEditorWindow : Window
         {
             if (m.CanvasElement != null) EditorCanvas.Children.Remove(m.CanvasElement);
             if (m.SelectionBorder != null) EditorCanvas.Children.Remove(m.SelectionBorder);
+            if (m.ResizeHandles != null) { foreach (var h in m.ResizeHandles) EditorCanvas.Children.Remove(h); m.ResizeHandles = null; }
             _selectedModules.Remove(m);
         }
 
