@@ -445,21 +445,21 @@ namespace SelreNia.Views
         // 팝업 입력값을 현재 타겟(모듈 or 그룹)에 반영한다.
         private void ApplyAnimationToCurrentSelection(ModuleAnimation newIn, ModuleAnimation newOut)
         {
-            // Every selected target is given these same two instances rather than copies.
+            // Every selected target is given its own copies of these two instances.
             if (_animIsGroupMode)
             {
                 foreach (var g in _selectedGroups)
                 {
-                    g.AnimationIn = newIn;
-                    g.AnimationOut = newOut;
+                    g.AnimationIn = CloneModuleAnimation(newIn);
+                    g.AnimationOut = CloneModuleAnimation(newOut);
                 }
             }
             else
             {
                 foreach (var m in _selectedModules)
                 {
-                    m.AnimationIn = newIn;
-                    m.AnimationOut = newOut;
+                    m.AnimationIn = CloneModuleAnimation(newIn);
+                    m.AnimationOut = CloneModuleAnimation(newOut);
                 }
             }
             SaveState("ApplyAnimationToCurrentSelection");
@@ -471,7 +471,7 @@ namespace SelreNia.Views
             var targets = AnimTargetsInListOrder();
             for (int i = 0; i < targets.Count; i++)
             {
-                // Each target gets its own copies, made from the shared pair OnApply just set.
+                // Each target gets its own copies, made from the pair OnApply just set.
                 if (targets[i] is ModuleItem m)
                 {
                     m.AnimationIn = StaggeredCopy(m.AnimationIn, diffIn, i, targets.Count, inTopDown);
