@@ -463,9 +463,11 @@ public partial class TemplateEditorWindow : Window
         });
 
         if (result.Count == 0) return;
+        var previousPath = _currentFilePath;
         try
         {
             var filePath = result[0].Path.LocalPath;
+            var json = TemplatePackage.ReadJson(filePath);
 
             _currentFilePath = filePath;
             // Image caches are emptied before loading so bytes from the previous template are not
@@ -473,7 +475,6 @@ public partial class TemplateEditorWindow : Window
             _sessionImages.Clear();   // drop images from previous template
             _imageBytes.Clear();
 
-            var json = TemplatePackage.ReadJson(filePath);
             LoadFromTemplateJson(json);
             UpdateTemplateTitle(System.IO.Path.GetFileNameWithoutExtension(_currentFilePath));
 
@@ -483,8 +484,12 @@ public partial class TemplateEditorWindow : Window
             _redoStack.Clear();
             SaveState("OnOpen");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _currentFilePath = previousPath;
+            // The editor was emptied before the failure; the last undo snapshot puts the template back.
+            if (_undoStack.Count > 0) RestoreState(DecompressState(_undoStack.Peek()));
+            await ShowErrorDialog("Open Failed", $"Could not open the template.\n\n{ex.Message}");
         }
     }
 
@@ -526,8 +531,9 @@ public partial class TemplateEditorWindow : Window
 
             ImportFromTemplateJson(json, filePath);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await ShowErrorDialog("Import Failed", $"Could not import the template.\n\n{ex.Message}");
         }
     }
 
@@ -571,19 +577,45 @@ public partial class TemplateEditorWindow : Window
         await dialog.ShowDialog(this);
     }
 
+    private async Task ShowErrorDialog(string title, string message)
+    {
+        var dialog = new Window
+        {
+            Title = title,
+            Width = 460,
+            Height = 160,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            CanResize = false,
+            ShowInTaskbar = false
+        };
+        var sp = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 12 };
+        sp.Children.Add(new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        var okBtn = new Button
+        {
+            Content = "OK",
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            Width = 80
+        };
+        okBtn.Click += (_, _) => dialog.Close();
+        sp.Children.Add(okBtn);
+        dialog.Content = sp;
+        if (IsVisible) await dialog.ShowDialog(this);
+        else dialog.Show();
+    }
+
     // Opens a template programmatically
     public void LoadTemplateFromPath(string filePath)
     {
         // A missing file is a silent no-op that leaves the current template untouched.
         if (!System.IO.File.Exists(filePath)) return;
 
+        var previousPath = _currentFilePath;
         try
         {
+            var json = TemplatePackage.ReadJson(filePath);
             _currentFilePath = filePath;
             _sessionImages.Clear();
             _imageBytes.Clear();
-
-            var json = TemplatePackage.ReadJson(filePath);
             LoadFromTemplateJson(json);
             UpdateTemplateTitle(System.IO.Path.GetFileNameWithoutExtension(_currentFilePath));
 
@@ -594,7 +626,12 @@ public partial class TemplateEditorWindow : Window
             // prompt.
             _lastSavedFingerprint = StateFingerprint();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            _currentFilePath = previousPath;
+            if (_undoStack.Count > 0) RestoreState(DecompressState(_undoStack.Peek()));
+            _ = ShowErrorDialog("Open Failed", $"Could not open the template.\n\n{ex.Message}");
+        }
     }
 
     // New Templates
@@ -765,8 +802,9 @@ public partial class TemplateEditorWindow : Window
 );
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await ShowErrorDialog("Save Failed", $"Could not save the template.\n\n{ex.Message}");
         }
     }
 
@@ -810,8 +848,9 @@ public partial class TemplateEditorWindow : Window
 );
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await ShowErrorDialog("Save Failed", $"Could not save the template.\n\n{ex.Message}");
         }
     }
 
@@ -884,8 +923,10 @@ public partial class TemplateEditorWindow : Window
             await SaveAsAsync();
         }
 
-        // Any result other than "cancel", including one that is neither save choice, reaches this
-        // line and closes.
+        // A save choice closes only once the state matches the saved fingerprint. Any other result
+        // other than "cancel" reaches this line and closes.
+        if ((result == "save" || result == "saveas") && _lastSavedFingerprint != StateFingerprint())
+            return;
         _closingHandled = true;
         Close();   // re-fires Closing, which now falls through with save complete
     }
