@@ -223,8 +223,8 @@ public partial class TemplateEditorWindow : Window
                         // Manually vertically align since we're not using layout
                         var typeface = new Avalonia.Media.Typeface(
                             fontFamily,
-                            FontStyle.Normal,
-                            FontWeight.Normal,
+                            fontStyle,
+                            fontWeight,
                             FontStretch.Normal);
                         // Wrapping is measured at the box width, matching the TextBlock. With
                         // NoWrap the limit is unbounded, so the height counts only explicit line
@@ -253,7 +253,18 @@ public partial class TemplateEditorWindow : Window
                         else if (verticalAlignment == VerticalAlignment.Bottom)
                             textTop = bounds.Height - textHeight;
 
-                        Canvas.SetLeft(contentControl, 0);
+                        // An auto-width TextBlock is placed horizontally by hand as well.
+                        var textLeft = 0.0;
+                        if (textWrap == TextWrapping.NoWrap && textAlignment != TextAlignment.Left)
+                        {
+                            textBlock.Measure(Size.Infinity);
+                            var textWidth = textBlock.DesiredSize.Width;
+                            textLeft = textAlignment == TextAlignment.Right
+                                ? bounds.Width - textWidth
+                                : (bounds.Width - textWidth) / 2;
+                        }
+
+                        Canvas.SetLeft(contentControl, textLeft);
                         Canvas.SetTop(contentControl, textTop);
                         container.Children.Add(contentControl);
 
