@@ -213,7 +213,7 @@ namespace SelreNia.Views
                 }
                 return;
             }
-            if (!_isDrawing || _selectionRect is null || _selectedGroup is null) { _isDrawing = false; return; }
+            if (!_isDrawing || _selectionRect is null) { _isDrawing = false; return; }
             _isDrawing = false; EditorCanvas.Children.Remove(_selectionRect);
             var p = e.GetPosition(EditorCanvas);
             int x = (int)Math.Min(_drawStart.X, p.X); int y = (int)Math.Min(_drawStart.Y, p.Y);
