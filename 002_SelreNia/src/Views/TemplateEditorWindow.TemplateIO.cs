@@ -18,7 +18,7 @@ public partial class TemplateEditorWindow
     {
         // Every exception is swallowed, including a missing required property. The canvas and the
         // lists are cleared before parsing, so a failure leaves the editor partly rebuilt. Groups
-        // finished before the error stay, and the group list is not refreshed.
+        // and modules read before the error stay, and the group list is still refreshed.
         try
         {
             // Clear existing canvas children
@@ -66,6 +66,8 @@ public partial class TemplateEditorWindow
                 // than left null.
                 if (gEl.TryGetProperty("AnimationIn", out var goIn)) group.AnimationIn = DeserAnim(goIn.GetRawText()) ?? new ModuleAnimation();
                 if (gEl.TryGetProperty("AnimationOut", out var goOut)) group.AnimationOut = DeserAnim(goOut.GetRawText()) ?? new ModuleAnimation();
+
+                _groups.Add(group);
 
                 var modulesArr = gEl.GetProperty("Modules").EnumerateArray();
                 foreach (var mEl in modulesArr)
@@ -315,8 +317,6 @@ public partial class TemplateEditorWindow
 
                     group.Modules.Add(module);
                 }
-
-                _groups.Add(group);
             }
 
             // This selects the first group, or null when the JSON had no groups.
@@ -325,7 +325,9 @@ public partial class TemplateEditorWindow
         }
         catch
         {
-            // Invalid JSON - ignore
+            // Invalid JSON - ignore, but keep what was restored selectable and listed
+            SetSelectedGroup(_groups.FirstOrDefault());
+            RefreshGroupList();
         }
     }
 
