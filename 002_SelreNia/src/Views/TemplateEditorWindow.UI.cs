@@ -463,7 +463,7 @@ public partial class TemplateEditorWindow : Window
             if (_draggedModule == null) return;
 
             e.Pointer.Capture(null);
-            border.Background = new SolidColorBrush(Color.Parse("#FF313244"));
+            border.Background = module.IsSelected ? new SolidColorBrush(Color.Parse("#FF45475A"))! : Brushes.Transparent;
             border.Opacity = 1.0;
             ClearDragHighlight();
 
@@ -488,7 +488,7 @@ public partial class TemplateEditorWindow : Window
         ClearDragHighlight();
         _dragInsertIndex = -1;
 
-        // Rows are treated as stacked from Y = 0 by summing their heights. With 28 px rows, pos.Y
+        // Rows are treated as stacked from Y = 0 by summing their heights and margins. With 28 px rows, pos.Y
         // = 70 falls in 56..84, giving row index 2.
         var currentY = 0.0;
         foreach (var child in GroupList.Children)
