@@ -37,8 +37,8 @@ public static class WebControlPanel
     }
 
     private static string JsonStr(string s) =>
-        "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")
-            .Replace("\n", "\\n").Replace("\r", "") + "\"";
+        "\"" + InspectRenderer.EscapeControlChars((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")
+            .Replace("\n", "\\n").Replace("\r", "")) + "\"";
 
     public static async Task ServeRemoteTemplates(HttpContext ctx, WebPanelServer server)
     {
