@@ -41,9 +41,9 @@ public sealed class MainWindowTests : IDisposable
     }
 
     const string Json = """
-        {"canvas":{"width":1280,"height":720},"groups":[{"name":"G","elements":[
+        {"canvas":{"width":1280,"height":720},"groups":[{"name":"G","AnimationOut":{"Type":"Fade","Duration":600},"elements":[
          {"type":"textblock","name":"Name","AnimationIn":{"Type":"Fade","Duration":200},"AnimationOut":{"Type":"Fade","Duration":200}},
-         {"type":"clock","name":"Watch","ClockType":"Stopwatch"}]}]}
+         {"type":"clock","name":"Watch","ClockType":"Stopwatch","AnimationOut":{"Type":"None"}}]}]}
         """;
 
     readonly TempDir _dir = new();
@@ -109,7 +109,8 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(Visible(main));
         Until(() => main.BtnTitlePlay.IsEnabled);
         Click(main.BtnTitlePlay);
-        Assert.True(Visible(main)); // on air until the fade-out has played
+        Pump(400);
+        Assert.True(Visible(main)); // on air until the group's 600 ms fade-out has played
         Until(() => !Visible(main));
     }
 
@@ -228,6 +229,8 @@ public sealed class MainWindowTests : IDisposable
         Assert.StartsWith("<!DOCTYPE html>", Web(main, "/"));
         Assert.Contains("\"ok\":true", Web(main, "/control?template=show&action=templatestart"));
         Assert.True(Visible(main));
+        Assert.Contains("\"ok\":true", Web(main, "/control?template=show&module=Name&action=settext&value=a%09b"));
+        Assert.Equal("a\tb", Shown(main).GetProperty("modules")[0].GetProperty("text").GetString()); // /json stays valid
 
         int port = FreePort();
         main.TxtPort.Focus();
