@@ -82,6 +82,13 @@ public sealed class TemplateEditorTests : IDisposable
         Picks.Next.Enqueue(Task.FromResult<string?>(a));
         Click(other, "Import");
         Until(() => Modules(other).Count == 2);
+        var bad = _dir.File("bad.selreniatemplate");
+        File.WriteAllText(bad, "not a template");
+        Picks.Next.Enqueue(Task.FromResult<string?>(bad));
+        Click(other, "Open"); // refused: it says so, and the template and its path stay
+        Until(() => other.OwnedWindows.Any(w => w.Title == "Open Failed"));
+        Assert.Equal((2, a), (Modules(other).Count, F<string?>(other, "_currentFilePath")));
+        Owned(other).Close();
         Click(other, "New");
         Click(Owned(other), "OK"); // Full HD: the 1280x720 template is now refused
         Picks.Next.Enqueue(Task.FromResult<string?>(a));
@@ -93,6 +100,14 @@ public sealed class TemplateEditorTests : IDisposable
         Rect(ed, 400); // unsaved: closing asks, Cancel keeps it open, Discard closes
         ed.Close();
         Click(Owned(ed), "Cancel");
+        Pump(50);
+        Assert.True(ed.IsVisible);
+        File.Delete(a);
+        Directory.CreateDirectory(a); // Save there fails: it says so and stays open
+        ed.Close();
+        Click(Owned(ed), "Save");
+        Until(() => ed.OwnedWindows.Any(w => w.Title == "Save Failed"));
+        Owned(ed).Close();
         Pump(50);
         Assert.True(ed.IsVisible);
         ed.Close();
