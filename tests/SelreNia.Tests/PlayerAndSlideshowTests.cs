@@ -334,6 +334,21 @@ public sealed class PlayerAndSlideshowTests : IDisposable
         main.Close();
     }
 
+    [AvaloniaFact]
+    public void OutputWindow_ASlideShownWhileTheLastOneFadesOutStays()
+    {
+        var w = new OutputWindow();
+        w.Show();
+        using var a = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(TempDir.Png));
+        using var b = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(TempDir.Png));
+        w.ShowSlide(a, "Cut", 0);
+        var fade = w.FadeOutSlideAsync(200);
+        w.ShowSlide(b, "Cut", 0);
+        Until(() => fade.IsCompleted);
+        Assert.Same(b, Assert.Single(w.Canvas.Children.OfType<Image>()).Source);
+        w.Close();
+    }
+
     string Get(string path)
     {
         using var http = new HttpClient();
