@@ -216,7 +216,7 @@ public class DialogTests
     {
         using var d = new TempDir();
         File.WriteAllText(d.File("empty.csv"), "");
-        File.WriteAllText(d.File("c.csv"), "Name,Score\nA,3\nB,5\n");
+        File.WriteAllText(d.File("c.csv"), "Name,Score\nA,3\nB,5\nC,\"1,5\"\n");
         var m = new ModuleItem { Type = ModuleType.Chart, ChartSourceKind = "Csv", ChartSeriesData = ["1;2"], ChartAutoRefresh = false };
         ChartSettingsData? live = null;
         var w = new ChartSettingsWindow();
@@ -233,9 +233,9 @@ public class DialogTests
         Click(ds.BtnOk);
         await Until(() => !ds.IsVisible && live != null);
         Assert.Equal(["Name", "Score"], live!.SeriesNames);
-        Assert.Equal([3, 5], live.Series[1]);
+        Assert.Equal([3, 5, 1.5], live.Series[1]); // "1,5" has a decimal comma
         w.CbHeaderRow.IsChecked = false;
-        await Until(() => live.Series[1].Count == 3);
+        await Until(() => live.Series[1].Count == 4);
 
         Click((Button)((Grid)w.SeriesPanel.Children[1]).Children[1]);
         var picker = Owned<ColorPickerDialog>(w);
