@@ -1,6 +1,0 @@
-using Avalonia.Controls;
-namespace SelreNia.Views;
-
-public partial class AnimationSettingsDialog : Window
-{
-}
