@@ -98,13 +98,13 @@ public partial class TemplateEditorWindow : Window
                 // For right alignment, trailing whitespace is trimmed from every line so the
                 // visible glyphs end flush with the right edge. TrimEnd also drops a '\r' left
                 // over from "\r\n".
-                var textWithClah = textAlignment == TextAlignment.Right
+                var textForAlignment = textAlignment == TextAlignment.Right
                     ? string.Join("\n", text.Split('\n').Select(line => line.TrimEnd()))
                     : text;
 
                 var textBlock = new TextBlock
                 {
-                    Text = textWithClah,
+                    Text = textForAlignment,
                     FontSize = fontSize,
                     FontFamily = fontFamily,
                     FontWeight = fontWeight,

@@ -32,9 +32,9 @@ public partial class TemplateEditorWindow : Window
         // index is 1-based, so slot index-1 is written. A null color is stored as an empty string.
         list[index - 1] = colorHex ?? "";
         var layout = ComputeTableLayout(table);
-        bool wantBg = layout.HasColSpacing || layout.HasRowSpacing || HasTableCellColors(table);
-        bool hasBg = table.ParentGroup?.Modules.Any(m => m.Name == table.Name + "_BG") == true;
-        if (wantBg == hasBg)
+        bool wantCellBgs = layout.HasColSpacing || layout.HasRowSpacing || HasTableCellColors(table);
+        bool hasTableBg = table.ParentGroup?.Modules.Any(m => m.Name == table.Name + "_BG") == true;
+        if (wantCellBgs == hasTableBg)
         {
             RebuildTableChrome(table);
             ReapplyTableAutoAnimation(table);
