@@ -102,7 +102,7 @@ namespace SelreNia.Models
                 result.Add(double.TryParse(t,
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out double d)
-                    ? d : (double?)null);
+                    ? d : null);
             return result;
         }
 

@@ -45,7 +45,7 @@ public static class ChartDataReader
             // sliderPointsCount is the last row index and is included. With a header, a count of
             // 10 yields at most 9 values.
             for (int r = firstRow; r <= sliderPointsCount; r++)
-                vals.Add(dic.TryGetValue((r, s), out var t) ? ParseValue(t) : (double?)null);
+                vals.Add(dic.TryGetValue((r, s), out var t) ? ParseValue(t) : null);
 
             // Only trailing null points are thrown away so a series keeps its true length.
             while (vals.Count > 0 && vals[vals.Count - 1] == null) vals.RemoveAt(vals.Count - 1);

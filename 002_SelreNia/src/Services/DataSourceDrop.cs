@@ -24,7 +24,7 @@ namespace SelreNia.Services
             string ext = Path.GetExtension(path).ToLowerInvariant();
             // The match ignores case, so "Report.XLSX" gives "Xlsx" and ".txt" counts as "Csv". A
             // path with no extension yields an empty string and so null.
-            return ext == ".xlsx" ? "Xlsx" : ext is ".csv" or ".txt" ? "Csv" : (string?)null;
+            return ext == ".xlsx" ? "Xlsx" : ext is ".csv" or ".txt" ? "Csv" : null;
         }
 
         /// <summary>Does the drag carry at least one file?</summary>

@@ -181,7 +181,7 @@ public static class DataSourceReader
             var (has, stamp) = await Task.Run(() =>
             {
                 string? file = ResolveFolderFile(path);
-                return file is null ? (false, null as string) : (true, FolderStamp(file));
+                return file is null ? (false, null) : (true, FolderStamp(file));
             });
             return (has, stamp);
         }

@@ -199,7 +199,7 @@ namespace SelreNia.Views
         /// The offset is limited to ±5 frames, the most the history buffers can delay.
         /// </summary>
         private void OnComb4kOffsetChanged(object s, NumericUpDownValueChangedEventArgs e) => _comb4kOffset = Math.Clamp((int)(Nud4kOffset.Value ?? 0), -5, 5);
-        private void OnComb4kOffsetWheel(object sender, PointerWheelEventArgs e) { int cur = (int)(Nud4kOffset.Value ?? 0); int step = e.Delta.Y > 0 ? 1 : -1; Nud4kOffset.Value = (decimal)Math.Clamp(cur + step, -5, 5); e.Handled = true; }
+        private void OnComb4kOffsetWheel(object sender, PointerWheelEventArgs e) { int cur = (int)(Nud4kOffset.Value ?? 0); int step = e.Delta.Y > 0 ? 1 : -1; Nud4kOffset.Value = Math.Clamp(cur + step, -5, 5); e.Handled = true; }
         private void OnComb4kIdentifyChanged(object sender, RoutedEventArgs e) => UpdateComb4kIdentify();
         private void UpdateComb4kIdentify()
         {

@@ -15,7 +15,7 @@ namespace SelreNia.Views;
 
 public partial class MultiTemplatePlayerWindow : Window
 {
-    private Panel ActiveRowPanel => _gridView ? (Panel)CardList : RowList;
+    private Panel ActiveRowPanel => _gridView ? CardList : RowList;
     private void OnToggleViewMode(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         // Property-changed fires for every property on the toggle, so only IsChecked changes

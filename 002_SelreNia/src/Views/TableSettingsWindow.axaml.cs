@@ -204,7 +204,7 @@ public partial class TableSettingsWindow : Window
         // Clamped to the same ranges the spinners declare in the layout.
         NudColSpacing.Value = (decimal)Math.Clamp(item.TableColumnSpacing, 0, 100);
         NudRowSpacing.Value = (decimal)Math.Clamp(item.TableRowSpacing, 0, 50);
-        NudFontSize.Value = (decimal)Math.Clamp(item.TableFontSize, 1, 200);
+        NudFontSize.Value = Math.Clamp(item.TableFontSize, 1, 200);
         NudAnimDuration.Value = (decimal)Math.Clamp(item.TableAutoAnimDuration, 100, 2000);
         NudAnimDelay.Value = (decimal)Math.Clamp(item.TableAutoAnimDelay, 0, 1000);
         CbAutoOrder.IsChecked = item.TableAutoOrder;

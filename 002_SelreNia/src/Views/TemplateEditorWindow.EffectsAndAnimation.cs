@@ -416,7 +416,7 @@ namespace SelreNia.Views
             }
 
             _animIsGroupMode = isGroupMode;
-            _animCurrentTarget = isGroupMode ? (object?)firstGroup : _selectedModules[0];
+            _animCurrentTarget = isGroupMode ? firstGroup : _selectedModules[0];
 
             // Only one dialog exists. A second request reloads it and brings it forward.
             if (_animWindow != null)

@@ -451,7 +451,7 @@ public partial class TemplateEditorWindow : Avalonia.Controls.Window
                     break;
                 }
             }
-            NudFontSize.Value = (decimal)firstModule.FontSize;
+            NudFontSize.Value = firstModule.FontSize;
             UpdateTextWrapButton();
             UpdateTextShrinkButton();
             UpdateBoldButton();

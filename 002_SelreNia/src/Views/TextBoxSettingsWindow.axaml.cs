@@ -462,22 +462,22 @@ namespace SelreNia.Views
                 {
                     // This relies on CreateColorSlider adding the slider as the second child,
                     // after the label and before the value text.
-                    var slider = ((StackPanel)rSlider).Children[1] as Avalonia.Controls.Slider;
+                    var slider = rSlider.Children[1] as Avalonia.Controls.Slider;
                     if (slider != null) slider.Value = colorToUse.R;
                 }
                 if (gSlider != null)
                 {
-                    var slider = ((StackPanel)gSlider).Children[1] as Avalonia.Controls.Slider;
+                    var slider = gSlider.Children[1] as Avalonia.Controls.Slider;
                     if (slider != null) slider.Value = colorToUse.G;
                 }
                 if (bSlider != null)
                 {
-                    var slider = ((StackPanel)bSlider).Children[1] as Avalonia.Controls.Slider;
+                    var slider = bSlider.Children[1] as Avalonia.Controls.Slider;
                     if (slider != null) slider.Value = colorToUse.B;
                 }
                 if (aSlider != null)
                 {
-                    var slider = ((StackPanel)aSlider).Children[1] as Avalonia.Controls.Slider;
+                    var slider = aSlider.Children[1] as Avalonia.Controls.Slider;
                     if (slider != null) slider.Value = colorToUse.A;
                 }
             }
