@@ -80,6 +80,7 @@ namespace SelreNia.Views
                     if (anim != null && anim.Type != "None")
                         outDuration = Math.Max(outDuration, anim.Duration + anim.Delay);
                 }
+                outDuration = Math.Max(outDuration, MultiTemplatePlayerWindow.AnimationDurationMs(layerElements, fadingIn: false));
 
                 // Built once and shared by every canvas's cleanup for membership tests.
                 var layerSet = new HashSet<VisualElement>(layerElements);
@@ -182,6 +183,7 @@ namespace SelreNia.Views
                 if (anim != null && anim.Type != "None")
                     outDuration = Math.Max(outDuration, anim.Duration + anim.Delay);
             }
+            outDuration = Math.Max(outDuration, MultiTemplatePlayerWindow.AnimationDurationMs(layerElements, fadingIn: false));
 
             var layerSet = new HashSet<VisualElement>(layerElements);
             foreach (var canvas in MultiTargetCanvases())

@@ -506,7 +506,7 @@ namespace SelreNia.Views
             row.Animating = false;
         }
 
-        private static double AnimationDurationMs(List<VisualElement> elements, bool fadingIn)
+        internal static double AnimationDurationMs(List<VisualElement> elements, bool fadingIn)
         {
             double ms = 0;
             foreach (var e in elements)
