@@ -411,16 +411,8 @@ public partial class MainWindow : Window
         BmFillPlay(_elements, false);
         KeyPlayAnimations(_elements, false);
 
-        double maxOutMs = 0;
-        foreach (var el in _elements)
-        {
-            if (!el.IsVisible) continue;
-            var anim = el.AnimationOut;
-            if (anim == null || anim.Type == "None") continue;
-            double total = anim.Duration + anim.Delay;
-            if (total > maxOutMs) maxOutMs = total;
-        }
-        maxOutMs = Math.Max(maxOutMs, TitleAnimationDurationMs(goingIn: false));
+        // The longest out animation of a visible element, its own or its group's.
+        double maxOutMs = TitleAnimationDurationMs(goingIn: false);
 
         _titleAnimEndUtc = maxOutMs > 0 ? DateTime.UtcNow.AddMilliseconds(maxOutMs + 50) : DateTime.MinValue;
 
