@@ -19,8 +19,7 @@ public sealed class BasicScoreboardGroupsListConverter
     /// carriage returns are dropped, so "a\r\nb" is written as "a\nb".
     /// </summary>
     private static string JsonStr(string? s)
-        => "\"" + SelreNia.Services.InspectRenderer.EscapeControlChars((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")
-                            .Replace("\n", "\\n").Replace("\r", "")) + "\"";
+        => SelreNia.Services.InspectRenderer.JsonString(s);
 
     /// <summary>
     /// A null ModuleName is written as the JSON null literal, which the group reader turns back

@@ -80,12 +80,14 @@ public static class InspectRenderer
     }
 
     /// <summary>
-    /// Writes any remaining character below 0x20 as a \uXXXX escape.
+    /// A JSON string literal. Backslash is escaped first so the backslashes added for quotes and
+    /// newlines are not doubled. Carriage returns are dropped, so CRLF ends up as \n, and any other
+    /// character below 0x20 is written as a \uXXXX escape.
     /// </summary>
-    internal static string EscapeControlChars(string s)
+    internal static string JsonString(string? s)
     {
-        var sb = new StringBuilder(s.Length);
-        foreach (var ch in s)
+        var sb = new StringBuilder("\"");
+        foreach (var ch in (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", ""))
         {
             if (ch < 0x20)
             {
@@ -96,15 +98,12 @@ public static class InspectRenderer
                 sb.Append(ch);
             }
         }
-        return sb.ToString();
+        return sb.Append('"').ToString();
     }
 
     public static string ToJson(IReadOnlyList<InspectTemplate> list)
     {
-        // Backslash is escaped first so the backslashes added for quotes and newlines are not
-        // doubled. Carriage returns are dropped, so CRLF ends up as \n.
-        static string J(string? s) =>
-            "\"" + EscapeControlChars((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "")) + "\"";
+        static string J(string? s) => JsonString(s);
 
         var sb = new StringBuilder(1024);
         sb.Append("{\n  \"templates\": [\n");

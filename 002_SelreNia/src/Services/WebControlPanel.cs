@@ -36,9 +36,7 @@ public static class WebControlPanel
         await ctx.Response.WriteAsync(sb.ToString()).ConfigureAwait(false);
     }
 
-    private static string JsonStr(string s) =>
-        "\"" + InspectRenderer.EscapeControlChars((s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"")
-            .Replace("\n", "\\n").Replace("\r", "")) + "\"";
+    private static string JsonStr(string s) => InspectRenderer.JsonString(s);
 
     public static async Task ServeRemoteTemplates(HttpContext ctx, WebPanelServer server)
     {
