@@ -923,8 +923,8 @@ public partial class TemplateEditorWindow : Window
             await SaveAsAsync();
         }
 
-        // A save choice closes only once the state matches the saved fingerprint. Any other result
-        // other than "cancel" reaches this line and closes.
+        // A save choice closes only once the state matches the saved fingerprint, so a failed or
+        // cancelled save keeps the window open. Any other result but "cancel" closes.
         if ((result == "save" || result == "saveas") && _lastSavedFingerprint != StateFingerprint())
             return;
         _closingHandled = true;
