@@ -8,7 +8,7 @@ public class DataSourceTests
 {
     const string Ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
 
-    /// <summary>A workbook whose first sheet is not sheet1.xml, with shared (rich, phonetic), inline, number and boolean cells.</summary>
+    /// <summary>A workbook whose first sheet is not sheet1.xml, with shared (rich, phonetic), inline, number and boolean cells; the last row's cells carry no reference.</summary>
     static void WriteXlsx(string path, string name) => TempDir.Zip(path,
         ("xl/workbook.xml", $"<workbook {Ns} xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Live\" sheetId=\"1\" r:id=\"rId7\"/></sheets></workbook>"),
         ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId7\" Type=\"ws\" Target=\"worksheets/live.xml\"/></Relationships>"),
@@ -16,7 +16,7 @@ public class DataSourceTests
         ("xl/worksheets/live.xml", $"<worksheet {Ns}><sheetData>"
             + "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c></row>"
             + "<row r=\"2\"><c r=\"A2\" t=\"s\"><v>2</v></c><c r=\"B2\"><v>42</v></c></row>"
-            + "<row r=\"3\"><c r=\"A3\" t=\"inlineStr\"><is><t>Bo</t></is></c><c r=\"B3\" t=\"b\"><v>1</v></c></row>"
+            + "<row r=\"3\"><c t=\"inlineStr\"><is><t>Bo</t></is></c><c t=\"b\"><v>1</v></c></row>"
             + "</sheetData></worksheet>"));
 
     [Fact]

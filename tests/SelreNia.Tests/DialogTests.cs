@@ -337,9 +337,15 @@ public class DialogTests
         w.CbAutoOrder.IsChecked = true;
         Click(w.BtnApply);
         Assert.Equal(("Ann", "Name"), (applied![(1, 1)], applied[(3, 1)]));
+        // Reload Data after a failed load: the columns and their widths come back.
+        File.Move(csv, csv + ".gone");
+        Click(w.BtnReload);
+        await Until(() => w.TxtInfo.Text == "No data loaded.");
+        File.Move(csv + ".gone", csv);
         Click(w.BtnReloadData);
         await Until(() => reloaded != null);
         Assert.Equal("Ann", reloaded![(1, 1)]);
+        Assert.Equal("Rows: 3   Columns: 2", w.TxtInfo.Text);
 
         w.NudColSpacing.Value = 10;
         w.NudFontSize.Value = 30;
@@ -353,6 +359,11 @@ public class DialogTests
         w.CmbAnimType.SelectedItem = "Fade";
         Click(w.BtnAnimApply);
         Assert.Equal(["spacing 10 0", "font 30", "widths 70;30", "bg #FFFF0000", "anim True Fade"], live);
+        // Reload Data sends the cells only: the spacing, font and widths stay pending.
+        reloaded = null;
+        Click(w.BtnReloadData);
+        await Until(() => reloaded != null);
+        Assert.True(w.BtnApply.IsEnabled);
         // Closing without OK takes the live spacing, font size and widths back.
         Click(w.BtnCancel);
         Assert.Equal(["spacing 0 0", "font 24", "widths 50;50"], live.Skip(5));

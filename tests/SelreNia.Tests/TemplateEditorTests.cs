@@ -212,7 +212,16 @@ public sealed class TemplateEditorTests : IDisposable
     public void Groups_AddDuplicateRemoveCollapseHideLockAndRename()
     {
         var ed = Ed();
-        Rect(ed);
+        var rect = Rect(ed);
+        var list = ed.FindControl<StackPanel>("GroupList")!;
+        Press(ed, list.Children.OfType<Border>().Single(b => b.Tag == rect));
+        Press(ed, list.Children.OfType<Border>().Single(b => b.Tag == rect)); // double-click: rename the module
+        var moduleBox = list.GetLogicalDescendants().OfType<TextBox>().Single();
+        moduleBox.Text = "Bar";
+        moduleBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Return });
+        Assert.Empty(list.GetLogicalDescendants().OfType<TextBox>());
+        Assert.Contains(list.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Bar");
+        Pump(600); // past the double-click time
         Click(ed, "+ Group");
         Assert.Equal(["Group2", "Group1"], Groups(ed).Select(g => g.Name));
         Press(ed, Row(ed, "Group1")); // select it

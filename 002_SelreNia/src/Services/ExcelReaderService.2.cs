@@ -219,7 +219,7 @@ public class ExcelReaderService : IDisposable
 
         using var sheetStream = sheetEntry.Open();
         using var reader = XmlReader.Create(sheetStream);
-        int currentRow = 0;
+        int currentRow = 0, currentCol = 0;
         while (reader.Read())
         {
             if (reader.NodeType != XmlNodeType.Element)
@@ -231,13 +231,14 @@ public class ExcelReaderService : IDisposable
                 // r is the spreadsheet row number; without it the row follows the previous one
                 string? rVal = reader.GetAttribute("r");
                 currentRow = rVal != null && int.TryParse(rVal, out int r) ? r : currentRow + 1;
+                currentCol = 0;
             }
             else if (reader.LocalName == "c")
             {
                 string? refAttr = reader.GetAttribute("r");
                 string? typeAttr = reader.GetAttribute("t");
-                // A cell without an r reference gets column 0 and is dropped below.
-                int col = refAttr != null ? ColumnFromRef(refAttr) : 0;
+                // A cell without an r reference takes the column after the previous cell in the row.
+                int col = currentCol = refAttr != null ? ColumnFromRef(refAttr) : currentCol + 1;
                 int row = refAttr != null ? RowFromRef(refAttr) : currentRow;
                 // The subtree reader keeps ReadCellValue inside this cell. Disposing it leaves the
                 // outer reader on the cell's end tag.

@@ -298,18 +298,20 @@ public class ExcelReaderService : IDisposable
 
         using var sheetStream = sheetEntry.Open();
         using var reader = XmlReader.Create(sheetStream);
-        int rowIndex = 0;
+        int rowIndex = 0, columnIndex = 0;
         while (reader.Read())
         {
             if (reader.NodeType != XmlNodeType.Element) continue;
 
             // A row's r attribute sets the row for cells that have no reference of their own; a
-            // missing or unparsable one advances by one from the previous row.
+            // missing or unparsable one advances by one from the previous row. Such cells take the
+            // column after the previous cell in the row.
             if (reader.LocalName == "row")
             {
                 var rowAttribute = reader.GetAttribute("r");
                 rowIndex = rowAttribute != null && int.TryParse(rowAttribute, out var parsedRow)
                     ? parsedRow : rowIndex + 1;
+                columnIndex = 0;
                 continue;
             }
 
@@ -317,7 +319,7 @@ public class ExcelReaderService : IDisposable
 
             var cellRef = reader.GetAttribute("r");
             var cellType = reader.GetAttribute("t");
-            int colIndex = cellRef != null ? ColumnFromRef(cellRef) : 0;
+            int colIndex = columnIndex = cellRef != null ? ColumnFromRef(cellRef) : columnIndex + 1;
             int rIndex = cellRef != null ? RowFromRef(cellRef) : rowIndex;
 
             // Reading the cell through its own subtree keeps the value scan

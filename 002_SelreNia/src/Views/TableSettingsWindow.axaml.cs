@@ -763,7 +763,10 @@ public partial class TableSettingsWindow : Window
             // Without "Reload rows" the table keeps its own row count. A table with no rows yet
             // takes the count from the source.
             _rows = reloadRows || _tableRows <= 0 ? rows : _tableRows;
+            _cols = cols;
             _cells = cells;
+            // A failed load cleared the width inputs, and the source may have other columns now.
+            if (_widthInputs.Count != _cols) BuildWidthInputs(null);
 
             TxtInfo.Text = $"Rows: {_rows}   Columns: {_cols}";
 
@@ -784,7 +787,8 @@ public partial class TableSettingsWindow : Window
             if (_previewWindow != null && _previewWindow.IsVisible)
                 RefreshPreviewWindow();
 
-            CommitFingerprint();
+            // Only the cells, source and rows went to the table; other pending settings stay for OK/Apply.
+            UpdateApplyState();
         }
         catch (Exception ex)
         {

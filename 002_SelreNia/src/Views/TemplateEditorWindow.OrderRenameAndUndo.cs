@@ -164,6 +164,7 @@ public partial class TemplateEditorWindow : Window
                     Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
                     Dispatcher.UIThread.Post(() => GroupList.InvalidateArrange());
                 }
+                RefreshGroupList();
             }
             else if (e.Key == Key.Escape) { _isRenaming = false; RefreshGroupList(); }
         };
@@ -175,6 +176,7 @@ public partial class TemplateEditorWindow : Window
                     Dispatcher.UIThread.Post(() => SaveState(), DispatcherPriority.Background);
                     Dispatcher.UIThread.Post(() => GroupList.InvalidateArrange());
                 }
+                RefreshGroupList();
             }
         };
         tb.Focus();

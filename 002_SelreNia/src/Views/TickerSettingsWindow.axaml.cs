@@ -39,6 +39,9 @@ public partial class TickerSettingsWindow : Window
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clipboard != null)
             {
+                // Marked before the await, so neither the TextBox's own paste nor the bubble call
+                // pastes again.
+                e.Handled = true;
                 try
                 {
                     var text = await clipboard.TryGetTextAsync();
@@ -59,7 +62,6 @@ public partial class TickerSettingsWindow : Window
                         var after = selEnd < current.Length ? current.Substring(selEnd) : "";
                         TxtText.Text = before + normalized + after;
                         TxtText.CaretIndex = before.Length + normalized.Length;
-                        e.Handled = true;
                     }
                 }
                 catch { }
